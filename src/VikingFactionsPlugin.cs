@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Managers;
+using VikingAI.NPC.Dialogue;
 using VikingAI.Simulation;
 using VikingAI.Tactics;
 using VikingFactions.Configuration;
@@ -50,6 +51,9 @@ namespace VikingFactions
             VirtualAgentDirector.RegisterTask(new MarauderVirtualTask());
             // Unsubscribed in OnDestroy, so it stays paired with this subscription.
             VirtualAgentDirector.OnAgentRestored += OnAgentRestoredAfterWorldLoad;
+
+            // Interaction
+            NpcInteractionRegistry.Register(new WayfarerInteractionHandler());
 
             // Prefabs (call after vanilla prefabs are available)
             PrefabManager.OnVanillaPrefabsAvailable += FactionPrefabs.RegisterAll;

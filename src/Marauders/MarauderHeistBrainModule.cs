@@ -9,6 +9,7 @@ using VikingFactions.Core;
 namespace VikingFactions.Marauders
 {
     /// <summary>
+    /// Carry flag read by the jog/run speed patches.
     /// The box is mutable, so holders of the table entry can flip Carrying without re-adding it.
     /// </summary>
     public sealed class CarryBox { public bool Carrying; }
@@ -16,10 +17,8 @@ namespace VikingFactions.Marauders
     /// <summary>
     /// Siphons loot from unguarded containers near camps and flees back.
     /// </summary>
-    public sealed class MarauderHeistBrainModule : IAIBrainModule
+    public sealed partial class MarauderHeistBrainModule : IAIBrainModule
     {
-        private const float HeistScore = 60f;
-
         /// <summary>
         /// The table is keyed weakly by Character, so entries go away with the character.
         /// FactionPatches reads it for the speed penalty and removes it on death.
@@ -47,9 +46,6 @@ namespace VikingFactions.Marauders
 
             public float RaidingSince;
         }
-
-        private static readonly ConditionalWeakTable<Character, RaiderState> _states =
-            new ConditionalWeakTable<Character, RaiderState>();
 
         /// <summary>
         /// Succeeds only for the owner of a raider ZDO, so a single peer runs the heist logic.
@@ -105,15 +101,15 @@ namespace VikingFactions.Marauders
 
             var st = Init(character, zdo, profile);
             // States: 0 approaching the target, 1 raiding, 2 fleeing to camp, 3 done.
-            int s = zdo.GetInt("VF_Raider_State", 3);
+            int state = zdo.GetInt("VF_Raider_State", (int)MarauderState.Dead);
 
-            if (s == 3)
+            if (state == (int)MarauderState.Dead)
             {
                 return 0f;
             }
 
             // Fleeing always keeps the module in control, even when hurt or when players are near.
-            if (s == 2)
+            if (state == (int)MarauderState.Fleeing)
             {
                 return HeistScore;
             }
@@ -123,9 +119,9 @@ namespace VikingFactions.Marauders
 
             // A raider below half health that carries loot switches to fleeing instead of dropping
             // out. Example: at 40% health with 2 stacks it flees; at 40% with none it returns 0.
-            if (s == 1 && injured && st.Loot.NrOfItems() > 0 && character.GetHealthPercentage() < 0.5f)
+            if (state == (int)MarauderState.Raiding && injured && st.Loot.NrOfItems() > 0 && character.GetHealthPercentage() < 0.5f)
             {
-                RaiderCampDirector.SetState(zdo, 2);
+                RaiderCampDirector.SetState(zdo, (int)MarauderState.Fleeing);
                 return HeistScore;
             }
 
@@ -146,16 +142,18 @@ namespace VikingFactions.Marauders
             }
 
             var st = Init(character, zdo, profile);
-            int s = zdo.GetInt("VF_Raider_State", 3);
+            int state = zdo.GetInt("VF_Raider_State", (int)MarauderState.Dead);
             var pos = character.transform.position;
 
-            if (s == 0)
+            if (state == (int)MarauderState.Arriving)
             {
                 var target = zdo.GetVec3("VF_Raider_TargetPos", pos);
                 // Raiding starts within 14 m measured on the ground plane; height is ignored.
+                // Arrival uses a 14 XZ radius, the same as the off-screen arrival threshold, so
+                // both paths flip to Raiding at the same distance.
                 if (Utils.DistanceXZ(pos, target) <= 14f)
                 {
-                    RaiderCampDirector.SetState(zdo, 1);
+                    RaiderCampDirector.SetState(zdo, (int)MarauderState.Raiding);
                     st.RaidingSince = Time.time;
                     return true;
                 }
@@ -163,12 +161,12 @@ namespace VikingFactions.Marauders
                 return true;
             }
 
-            if (s == 1)
+            if (state == (int)MarauderState.Raiding)
             {
                 return TickRaiding(ai, character, zdo, st, dt);
             }
 
-            if (s == 2)
+            if (state == (int)MarauderState.Fleeing)
             {
                 return TickFleeing(ai, character, zdo, st, dt);
             }
@@ -196,6 +194,8 @@ namespace VikingFactions.Marauders
                 if (Time.time >= st.NextScan)
                 {
                     // Rescans are throttled to one every 1.5 s.
+                    // Scans are limited to one per 1.5 s because FindTarget goes through every
+                    // registered container.
                     st.NextScan = Time.time + 1.5f;
                     st.Target = FindTarget(pos, zdo);
                 }
@@ -204,13 +204,15 @@ namespace VikingFactions.Marauders
                     // After 10 s of raiding with no target, the raider flees with or without loot.
                     if (Time.time - st.RaidingSince > 10f)
                     {
-                        RaiderCampDirector.SetState(zdo, 2);
+                        RaiderCampDirector.SetState(zdo, (int)MarauderState.Fleeing);
                     }
                     return true;
                 }
             }
 
             var tp = st.Target.transform.position;
+            // 2.2 is used as the reach to start siphoning, while the move stops at 1.8, so the
+            // agent ends up inside the reach.
             if (Utils.DistanceXZ(pos, tp) > 2.2f)
             {
                 AiHelpers.MoveTo(ai, dt, tp, 1.8f);
@@ -222,7 +224,8 @@ namespace VikingFactions.Marauders
             st.SiphonProgress += dt;
 
             // One stack is taken per RaiderSiphonSecondsPerStack seconds spent within 2.2 m of the
-            // chest.
+            // chest; leftover time above the
+            // threshold is dropped.
             if (st.SiphonProgress < Configuration.ModConfig.RaiderSiphonSecondsPerStack.Value)
             {
                 return true;
@@ -247,7 +250,7 @@ namespace VikingFactions.Marauders
                 var crate = CarryStates.GetValue(character, _ => new CarryBox());
                 crate.Carrying = false;
                 
-                RaiderCampDirector.SetState(zdo, 3);
+                RaiderCampDirector.SetState(zdo, (int)MarauderState.Dead);
                 ai.StopMoving();
                 return true;
             }
@@ -361,7 +364,7 @@ namespace VikingFactions.Marauders
             // the chest untouched and sends the raider fleeing.
             if (!st.Loot.AddItem(clone))
             {
-                RaiderCampDirector.SetState(zdo, 2);
+                RaiderCampDirector.SetState(zdo, (int)MarauderState.Fleeing);
                 return;
             }
 
@@ -374,9 +377,11 @@ namespace VikingFactions.Marauders
             crate.Carrying = true;
 
             // Reaching MaxStacksPerRaider thefts ends the raid.
+            // The stack count is cumulative across chests; reaching the configured maximum ends
+            // the raid.
             if (stolen >= Configuration.ModConfig.MaxStacksPerRaider.Value)
             {
-                RaiderCampDirector.SetState(zdo, 2);
+                RaiderCampDirector.SetState(zdo, (int)MarauderState.Fleeing);
             }
         }
     }

@@ -10,48 +10,8 @@ using VikingFactions.Wayfarers;
 namespace VikingFactions.Patches
 {
     [HarmonyPatch]
-    public static class FactionPatches
+    public static partial class FactionPatches
     {
-        /// <summary>
-        /// Register AI agents with respective profiles when entering the zone.
-        /// </summary>
-        [HarmonyPatch(typeof(Character), "Start")]
-        [HarmonyPostfix]
-        private static void Character_Start_Postfix(Character __instance)
-        {
-            // Players are never registered as agents.
-            if (!Configuration.ModConfig.ModEnabled.Value || __instance == null || __instance.IsPlayer())
-            {
-                return;
-            }
-
-            var nview = AgentProfileRegistry.GetNView(__instance);
-            if (nview == null || !nview.IsValid())
-            {
-                return;
-            }
-
-            var zdo = nview.GetZDO();
-            if (zdo == null)
-            {
-                return;
-            }
-
-            // Check if it is a Wayfarer
-            if (zdo.GetPrefab() == "VF_Wayfarer".GetStableHashCode())
-            {
-                // Wayfarers are recognised by prefab hash. Raiders are any ZDO with a
-                // VF_Raider_State of 0 or more, where -1 marks its absence.
-                HospitalityScanner.RegisterWayfarer(zdo);
-                VirtualAgentDirector.TrackZdoDirectly(zdo);
-            }
-            // Check if it is a Raider
-            else if (zdo.GetInt("VF_Raider_State", -1) >= 0)
-            {
-                VirtualAgentDirector.TrackZdoDirectly(zdo);
-            }
-        }
-
         /// <summary>
         /// Intercept vanilla random events to spawn custom marauder camps.
         /// </summary>
@@ -139,12 +99,6 @@ namespace VikingFactions.Patches
             }
         }
 
-        private static bool IsCarrying(Character c)
-        {
-            // A character with no CarryBox entry counts as not carrying.
-            return c != null && MarauderHeistBrainModule.CarryStates.TryGetValue(c, out var crate) && crate.Carrying;
-        }
-
         /// <summary>
         /// Drop stolen loot on death.
         /// </summary>
@@ -183,6 +137,8 @@ namespace VikingFactions.Patches
 
             // Clear the inventory so repeated calls don't duplicate items
             LootStore.SaveBase64(zdo, "VF_Raider_Loot", LootStore.NewInventory("VF_Loot"));
+            // The stolen count is reset to zero because the off-screen task treats any count above
+            // zero as carrying.
             zdo.Set("VF_Raider_Stolen", 0);
             // Removing the CarryBox ends the carry speed penalty for this character.
             MarauderHeistBrainModule.CarryStates.Remove(__instance);

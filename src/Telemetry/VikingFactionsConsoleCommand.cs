@@ -2,12 +2,12 @@ using System.Collections.Generic;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
-using Console = global::Console;
 
 namespace VikingFactions.Telemetry
 {
     /// <summary>
     /// Console commands for debugging: vf spawn_wayfarer, trigger_raid, status and clear_camps.
+    /// Cheat-only console command "vf". With no argument it defaults to status.
     /// </summary>
     public sealed class VikingFactionsConsoleCommand : ConsoleCommand
     {
@@ -40,6 +40,8 @@ namespace VikingFactions.Telemetry
             {
                 case "spawn_wayfarer":
                 {
+                    // The spawn ring here is the closer 60–100 m, centred on the player rather
+                    // than on a hearth, and it is not limited by the comfort cap.
                     bool ok = Wayfarers.HospitalityScanner.SpawnWayfarerTowards(
                         pos,
                         60f,
@@ -73,6 +75,8 @@ namespace VikingFactions.Telemetry
 
                 case "status":
                 {
+                    // The comfort shown is from the last 15 s scan and may be stale. The wayfarer
+                    // count is recomputed now.
                     Console.instance.Print(
                         $"[VikingFactions] Hearth comfort: {Wayfarers.HospitalityScanner.LastEvaluatedComfort}, " +
                         $"active wayfarers: {Wayfarers.HospitalityScanner.CountActiveWayfarers()}, " +

@@ -14,6 +14,10 @@ using VikingFactions.Configuration;
 
 namespace VikingFactions.Wayfarers
 {
+    /// <summary>
+    /// Live-AI behaviour for loaded wayfarers, using a state machine stored in the ZDO key
+    /// VF_WF_State. Only the ZDO owner runs it.
+    /// </summary>
     public sealed class WayfarerBrainModule : IAIBrainModule
     {
         private static readonly string[] _happy = new string[]
@@ -69,6 +73,10 @@ namespace VikingFactions.Wayfarers
             return _states.GetValue(c, _ => new LocalState());
         }
 
+        /// <summary>
+        /// Per-character state that is not synced. Neglect and the bed reservation are lost when
+        /// the character unloads.
+        /// </summary>
         internal sealed class LocalState
         {
             /// <summary>
@@ -141,6 +149,7 @@ namespace VikingFactions.Wayfarers
                 return 0f;
             }
 
+            // Yield to combat
             MonsterAI monsterAI = ai as MonsterAI;
             // While the agent has a live target within 18 m, returning 0 leaves it to the combat
             // logic. A dead, vanished or farther target is dropped and the alert cleared, so
@@ -163,10 +172,9 @@ namespace VikingFactions.Wayfarers
 
             // States used here: 0 approaching the hearth, 1 staying at it, 2 leaving. Any state
             // but 1 takes the higher moving score.
-            if (zdo.GetInt("VF_WF_State", 0) != 1)
-            {
-                return MovingScore;
-            }
+            int state = zdo.GetInt("VF_WF_State", 0);
+            // The Moving and Departing states both claim the higher 60 score.
+            if (state != (int)WayfarerState.Hospitality) return MovingScore;
 
             LocalState local = GetState(character);
             double now = ZNet.instance.GetTimeSeconds();
@@ -182,6 +190,7 @@ namespace VikingFactions.Wayfarers
             }
 
             // Neglect and chatter also advance during scoring, before Tick runs.
+            // Passive idle service handling: track hearth upkeep and chatter
             CheckHearthUpkeep(character, local, Time.deltaTime);
             AmbientChatter(character, zdo, local);
             return HearthDwellingScore;
@@ -213,14 +222,17 @@ namespace VikingFactions.Wayfarers
                 local.LastApproachPos = myPos;
             }
 
-            if (state == 0)
+            // State 0: Moving toward Hearth
+            if (state == (int)WayfarerState.Moving)
             {
                 Vector3 target = zdo.GetVec3("VF_WF_TargetPos", myPos);
+                // 8 m matches the arrival radius that the virtual task passes to
+                // MoveZdoAlongTerrain, so loaded and unloaded arrivals agree.
                 if (Utils.DistanceXZ(myPos, target) <= 8f)
                 {
                     local.TransitDoor = null;
                     local.InDoorwayPhase = false;
-                    zdo.Set("VF_WF_State", 1);
+                    zdo.Set("VF_WF_State", (int)WayfarerState.Hospitality);
                     zdo.Set("VF_WF_Since", (float)ZNet.instance.GetTimeSeconds());
                     // The live AI field and the networked copy are both set to the hearth so they
                     // agree.
@@ -243,7 +255,7 @@ namespace VikingFactions.Wayfarers
                     local.TransitDoor = null;
                     local.InDoorwayPhase = false;
                     AiHelpers.Say(character, "A stout fortress, but barred to wanderers. Safe journeys!", 3.5f);
-                    zdo.Set("VF_WF_State", 2);
+                    zdo.Set("VF_WF_State", (int)WayfarerState.Departing);
                     return true;
                 }
 
@@ -251,7 +263,8 @@ namespace VikingFactions.Wayfarers
                 return true;
             }
 
-            if (state == 2)
+            // State 2: Departing
+            if (state == (int)WayfarerState.Departing)
             {
                 // Bed and chair are released on every leaving tick, so no reservation or
                 // attachment outlives the stay.
@@ -292,6 +305,7 @@ namespace VikingFactions.Wayfarers
                 return true;
             }
 
+            // State 1: Hospitality
             Vector3 hearthPos = zdo.GetVec3("VF_WF_TargetPos", myPos);
             // The spawn point is pulled back to the hearth whenever it has drifted more than 10 m
             // from it.
@@ -303,6 +317,7 @@ namespace VikingFactions.Wayfarers
 
             CheckHearthUpkeep(character, local, dt);
 
+            // 1. High Neglect -> Depart
             // Neglect is checked before meals, so a cold hearth sends the agent away even when
             // food is due.
             if (local.Neglect >= 120f)
@@ -310,10 +325,11 @@ namespace VikingFactions.Wayfarers
                 ReleaseBed(character, local);
                 ReleaseChair(character, local);
                 AiHelpers.Say(character, _depart[UnityEngine.Random.Range(0, _depart.Length)], 3.5f);
-                zdo.Set("VF_WF_State", 2);
+                zdo.Set("VF_WF_State", (int)WayfarerState.Departing);
                 return true;
             }
 
+            // 2. Meal Service
             double now = ZNet.instance.GetTimeSeconds();
             if (now - zdo.GetFloat("VF_WF_LastMeal", (float)now) >= ModConfig.WayfarerMealIntervalSeconds.Value)
             {
@@ -324,6 +340,7 @@ namespace VikingFactions.Wayfarers
                 }
             }
 
+            // 3. Night Relaxation
             // At night the chair is given up and a bed is tried first, with the hearth as
             // fallback. By day any bed is released.
             if (EnvMan.IsNight())
@@ -347,6 +364,7 @@ namespace VikingFactions.Wayfarers
                 }
             }
 
+            // 4. Ambient chatter near player
             AmbientChatter(character, zdo, local);
             return true;
         }
@@ -503,6 +521,10 @@ namespace VikingFactions.Wayfarers
             NpcAttachmentController.Detach(character);
         }
 
+        /// <summary>
+        /// Finds the nearest unused container within 22 m holding any item with food value, walks
+        /// to it and eats one item. Returns false only when no food is found.
+        /// </summary>
         private static bool TryMeal(BaseAI ai, Character character, ZDO zdo, LocalState local, double now, float dt)
         {
             Container bestContainer = null;
@@ -731,6 +753,10 @@ namespace VikingFactions.Wayfarers
             return false;
         }
 
+        /// <summary>
+        /// A burning fire within 22 m lowers neglect by 0.5 per second, floored at 0. Without one,
+        /// neglect rises by 1 per second, so an unlit hall triggers departure after about 120 s.
+        /// </summary>
         private static void CheckHearthUpkeep(Character character, LocalState local, float dt)
         {
             bool lit = false;

@@ -1,0 +1,26 @@
+// The host's part: boots the stand-in game, loads the plug-ins as the loader does, then runs console lines from standard input.
+using System.IO;
+using BepInEx;
+using UnityEngine;
+
+GameBoot.Boot();
+PluginLoader.LoadAll(new GameObject("BepInEx_Manager"), typeof(Jotunn.Main).Assembly, typeof(VikingFactions.VikingFactionsPlugin).Assembly);
+// The first frame starts the plug-ins; the vanilla prefabs are then available.
+FrameLoop.Step();
+if (args.Length > 0)
+{
+    ZNet.instance.m_worldPath = args[0];
+    if (File.Exists(args[0]))
+    {
+        ZNet.instance.LoadWorld(args[0]);
+        global::Console.instance.Print("World loaded from " + args[0]);
+    }
+}
+
+string line;
+while ((line = System.Console.In.ReadLine()) != null)
+{
+    System.Console.Out.WriteLine("> " + line);
+    global::Console.instance.TryRunCommand(line);
+    FrameLoop.Step();
+}
