@@ -158,6 +158,7 @@ public class BaseAI : MonoBehaviour
     protected Character m_character;
     protected ZNetView m_nview;
     private bool m_moving;
+    private int m_avoidSide = 1;
 
     protected virtual void Awake()
     {
@@ -187,18 +188,38 @@ public class BaseAI : MonoBehaviour
             ? m_character.m_runSpeed * m_character.GetRunSpeedFactor()
             : m_character.m_walkSpeed * m_character.GetJogSpeedFactor();
         float step = Mathf.Min(speed * dt, d);
-        Vector3 dir = delta / d;
-        transform.rotation = Quaternion.LookRotation(dir);
-        if (Physics.Raycast(pos + Vector3.up, dir, out _, step + 0.4f, s_blockMask))
+        Vector3 dir = SteerAround(pos, delta / d, step);
+        if (dir == Vector3.zero)
         {
             m_moving = false;
             return false;
         }
+        transform.rotation = Quaternion.LookRotation(dir);
         Vector3 next = pos + dir * step;
         if (WorldGenerator.instance != null) next.y = WorldGenerator.instance.GetHeight(next.x, next.z);
         transform.position = next;
         m_moving = true;
         return Utils.DistanceXZ(next, point) <= dist;
+    }
+
+    /// <summary>
+    /// The way the path finder takes: straight on, or, where a structure stands in the way, the nearest turn that is free,
+    /// keeping to the side it turned to before. Zero when every way is blocked.
+    /// </summary>
+    private Vector3 SteerAround(Vector3 pos, Vector3 dir, float step)
+    {
+        if (!Physics.Raycast(pos + Vector3.up, dir, out _, step + 0.4f, s_blockMask)) return dir;
+        for (int angle = 30; angle <= 150; angle += 30)
+        {
+            foreach (int side in new[] { m_avoidSide, -m_avoidSide })
+            {
+                Vector3 turned = Quaternion.Euler(0f, side * angle, 0f) * dir;
+                if (Physics.Raycast(pos + Vector3.up, turned, out _, step + 0.4f, s_blockMask)) continue;
+                m_avoidSide = side;
+                return turned;
+            }
+        }
+        return Vector3.zero;
     }
 
     private void LookAt(Vector3 point)

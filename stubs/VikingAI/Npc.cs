@@ -98,8 +98,8 @@ namespace VikingAI.Locomotion
         }
 
         /// <summary>
-        /// The nearest door within range that separates the two points: its entrance is 1.5 m out on the near side, its exit
-        /// 1.5 m out on the far side.
+        /// The nearest door within range that leads the way: its exit, 1.5 m out on the target's side, has a clear line to the
+        /// target, while the straight way from the start to that exit is blocked; the entrance is 1.5 m out on the other side.
         /// </summary>
         public static bool TryFindTransitDoor(Vector3 from, Vector3 to, float searchRadius, out Door door, out Vector3 entrance, out Vector3 exit)
         {
@@ -109,14 +109,13 @@ namespace VikingAI.Locomotion
             foreach (var d in Object.FindObjectsOfType<Door>())
             {
                 Vector3 p = d.transform.position;
-                Vector3 n = d.transform.forward;
-                float sideFrom = Vector3.Dot(from - p, n), sideTo = Vector3.Dot(to - p, n);
+                Vector3 n = d.transform.forward * (Vector3.Dot(to - p, d.transform.forward) >= 0f ? 1.5f : -1.5f);
                 float dist = Utils.DistanceXZ(from, p);
-                if (sideFrom * sideTo >= 0f || dist > best) continue;
+                if (dist > best || IsPathBlockedByStructure(p + n, to, out _) || !IsPathBlockedByStructure(from, p + n, out _)) continue;
                 best = dist;
                 door = d;
-                entrance = p + n * (sideFrom > 0f ? 1.5f : -1.5f);
-                exit = p + n * (sideTo > 0f ? 1.5f : -1.5f);
+                entrance = p - n;
+                exit = p + n;
             }
             return door != null;
         }
