@@ -27,6 +27,7 @@ namespace VikingFactions.Tests
         public static void Reset()
         {
             Boot();
+            Random.InitState(7);
             RaiderCampDirector.ClearAllCamps();
             GameBoot.ResetWorld();
             global::Console.instance.m_cheat = true;
