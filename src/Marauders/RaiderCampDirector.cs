@@ -246,20 +246,23 @@ namespace VikingFactions.Marauders
             }
 
             int existingGuards = 0;
+            bool warlordHolds = false;
             for (int i = 0; i < camp.Zdos.Count; i++)
             {
-                // The warlord also spawns in Holding, so it counts here among the guards.
+                // The warlord also spawns in Holding; the first Holding warlord is told apart from
+                // the guards.
                 if (camp.Zdos[i].GetInt("VF_Raider_State", -1) == (int)RaiderState.Holding)
-                    existingGuards++;
+                {
+                    if (!warlordHolds && camp.Zdos[i].GetPrefab() == faction.WarlordPrefabName.GetStableHashCode()) warlordHolds = true;
+                    else existingGuards++;
+                }
             }
 
-            // With fewer Holding defenders than guards plus one warlord, a new warlord is always
-            // spawned, even if the old one is alive. For example, with 2 guards required and 2
-            // present, a third Holding defender is missing and a warlord is added while no guard
-            // is.
-            if (existingGuards < faction.CampGuardCount + 1)
+            // With fewer Holding defenders than guards plus one warlord, a missing warlord is
+            // replaced and the missing guards are added.
+            if (existingGuards + (warlordHolds ? 1 : 0) < faction.CampGuardCount + 1)
             {
-                SpawnRaider(faction, faction.WarlordPrefabName, GroundAt(center + rot * new Vector3(0f, 0f, 1.5f)), rot, camp.CampGuid, center, targetPos, (int)RaiderState.Holding, camp);
+                if (!warlordHolds) SpawnRaider(faction, faction.WarlordPrefabName, GroundAt(center + rot * new Vector3(0f, 0f, 1.5f)), rot, camp.CampGuid, center, targetPos, (int)RaiderState.Holding, camp);
                 int guardsToSpawn = Mathf.Max(0, faction.CampGuardCount - existingGuards);
                 for (int g = 0; g < guardsToSpawn; g++)
                 {
