@@ -38,7 +38,7 @@ public class Console : MonoBehaviour
         if (parts.Length == 0) return;
         if (!m_commands.TryGetValue(parts[0], out var cmd))
         {
-            Print($"Unknown command '{parts[0]}' (help lists the commands)");
+            Print($"Unknown command '{parts[0]}'");
             return;
         }
         if (cmd.IsCheat && !m_cheat)
@@ -48,8 +48,6 @@ public class Console : MonoBehaviour
         }
         cmd.Run(parts.Skip(1).ToArray());
     }
-
-    internal IEnumerable<string> HelpLines() => m_commands.OrderBy(c => c.Key).Select(c => $"{c.Key} - {c.Value.Help}");
 }
 
 /// <summary>The game console's own commands.</summary>
@@ -73,7 +71,6 @@ internal static class GameCommands
 
     public static void Register(Console c)
     {
-        c.AddCommand("help", "list the commands", false, _ => { foreach (var l in c.HelpLines()) c.Print(l); });
         c.AddCommand("devcommands", "toggle cheat commands", false, _ =>
         {
             c.m_cheat = !c.m_cheat;
@@ -112,7 +109,7 @@ internal static class GameCommands
         {
             var npc = NearestNpc();
             var hover = npc != null ? npc.GetComponent<Hoverable>() : null;
-            c.Print(hover != null ? hover.GetHoverText() : "Nothing to look at");
+            c.Print(hover != null ? Localization.instance.Localize(hover.GetHoverText()) : "Nothing to look at");
         });
         c.AddCommand("use", "use [alt|hold]: interact with the nearest NPC", false, a =>
         {

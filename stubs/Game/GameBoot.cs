@@ -20,6 +20,7 @@ public static class GameBoot
         foreach (var t in new[] { typeof(ZNet), typeof(ZNetScene), typeof(ObjectDB), typeof(ZoneSystem), typeof(EnvMan), typeof(Chat),
                      typeof(MessageHud), typeof(Minimap), typeof(TextViewer), typeof(Console), typeof(RandEventSystem) })
             Root.AddComponent(t);
+        Localization.instance.AddWord("KEY_Use", "E");
         foreach (var row in ReadTable("items.tsv")) AddItem(row);
         foreach (var row in ReadTable("prefabs.tsv")) ZNetScene.instance.AddPrefab(row[1] == "piece" ? BuildPiece(row) : BuildCreature(row));
         SpawnLocalPlayer(Vector3.zero);

@@ -42,7 +42,7 @@ namespace VikingFactions.Tests
             TestWorld.ZdoOf(npc).Set("VF_WF_Since", (float)ZNet.instance.GetTimeSeconds() - 750f);
             TestWorld.Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Bread"), 2);
 
-            Assert.Equal(new[] { "Wayfarer", "Status: Searching larders for food", "Mood: Hungry (Larders empty)", "[$KEY_Use] Talk", "[Shift+$KEY_Use] Inquire" },
+            Assert.Equal(new[] { "Wayfarer", "Status: Searching larders for food", "Mood: Hungry (Larders empty)", "[E] Talk", "[Shift+E] Inquire" },
                 TestWorld.Command("hover"));
 
             var talk = Assert.Single(TestWorld.Command("use"));
