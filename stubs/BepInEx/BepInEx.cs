@@ -101,6 +101,5 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data);
     }
 }

@@ -108,8 +108,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string, string), string> m_fileValues = new Dictionary<(string, string), string>();
         private readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
 
-        public string ConfigFilePath => m_path;
-
         public ConfigFile(string configPath, BepInPlugin ownerMetadata = null)
         {
             m_path = configPath;

@@ -194,7 +194,8 @@ internal static class GameCommands
         {
             var prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
             if (prefab == null) continue;
-            string live = ZNetScene.instance.HasInstance(zdo) ? "live" : "stored";
+            var instance = ZNetScene.instance.FindInstance(zdo);
+            string live = instance == null ? "stored" : (instance.GetComponent<BaseAI>()?.IsMoving() == true ? "live, moving" : "live");
             var values = zdo.Values
                 .Where(kv => kv.Key != ZDOVars.s_items && ZDO.s_keyNames.ContainsKey(kv.Key))
                 .Select(kv => $"{ZDO.s_keyNames[kv.Key]}={Show(kv.Value)}");

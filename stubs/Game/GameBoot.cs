@@ -39,7 +39,7 @@ public static class GameBoot
         return player;
     }
 
-    /// <summary>Takes down every networked object but the player, forgets global keys, pins, events and shown lines.</summary>
+    /// <summary>Takes down every networked object but the player, forgets global keys, pins and shown lines.</summary>
     public static void ResetWorld()
     {
         var player = Player.m_localPlayer;
@@ -51,7 +51,6 @@ public static class GameBoot
             if (zdo != keep) ZDOMan.instance.DestroyZDO(zdo);
         foreach (var key in ZoneSystem.instance.GetGlobalKeys()) ZoneSystem.instance.RemoveGlobalKey(key);
         Minimap.instance.m_pins.Clear();
-        RandEventSystem.instance.ResetEvent();
         EnvMan.instance.m_debugTimeOfDay = false;
         player.GetInventory().GetAllItems().Clear();
         player.m_inBed = false;

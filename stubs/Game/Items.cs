@@ -22,7 +22,6 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int NrOfItems() => m_inventory.Count;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int CountItems(string sharedName) => m_inventory.Where(i => i.m_shared.m_name == sharedName).Sum(i => i.m_stack);
@@ -168,14 +167,12 @@ public class ItemDrop : MonoBehaviour
 public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
-    public List<GameObject> m_items = new List<GameObject>();
     private readonly Dictionary<string, GameObject> m_itemByName = new Dictionary<string, GameObject>();
 
     private void Awake() => instance = this;
 
     public void AddItem(GameObject prefab)
     {
-        m_items.Add(prefab);
         m_itemByName[prefab.name] = prefab;
     }
 

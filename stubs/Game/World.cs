@@ -85,8 +85,6 @@ public class RandEventSystem : MonoBehaviour
 {
     public static RandEventSystem instance;
     public List<RandomEvent> m_events = new List<RandomEvent>();
-    private RandomEvent m_randomEvent;
-    private Vector3 m_randomEventPos;
 
     private void Awake()
     {
@@ -97,16 +95,10 @@ public class RandEventSystem : MonoBehaviour
 
     public RandomEvent GetEvent(string name) => m_events.FirstOrDefault(e => string.Equals(e.m_name, name, StringComparison.OrdinalIgnoreCase));
 
-    public RandomEvent GetCurrentRandomEvent() => m_randomEvent;
-
     /// <summary>Starts a vanilla raid at the position.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetRandomEvent(RandomEvent ev, Vector3 pos)
     {
-        m_randomEvent = ev;
-        m_randomEventPos = pos;
         if (ev != null) HudLog.Show($"[Event] {ev.m_name} starts at ({pos.x:F0}, {pos.z:F0})");
     }
-
-    internal void ResetEvent() => m_randomEvent = null;
 }

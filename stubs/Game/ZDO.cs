@@ -48,9 +48,7 @@ public class ZDO
     public void Set(string name, float value) => m_values[Key(name)] = value;
     public void Set(string name, string value) => m_values[Key(name)] = value;
     public void Set(string name, Vector3 value) => m_values[Key(name)] = value;
-    public void Set(string name, Quaternion value) => m_values[Key(name)] = value;
     public void Set(string name, bool value) => m_values[Key(name)] = value ? 1 : 0;
-    public void Set(string name, long value) => m_values[Key(name)] = value;
     public void Set(string name, byte[] value) => m_values[Key(name)] = value;
     public void Set(int hash, int value) => m_values[hash] = value;
     public void Set(int hash, float value) => m_values[hash] = value;
@@ -68,10 +66,8 @@ public class ZDO
     public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => Get(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetInt(name, defaultValue ? 1 : 0) != 0;
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
-    public long GetLong(string name, long defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
 
@@ -177,8 +173,6 @@ public class ZDOMan
     }
 
     public List<ZDO> GetAllZDOs() => m_objects.Values.ToList();
-
-    public ZDO GetZDO(long uid) => m_objects.TryGetValue(uid, out var z) ? z : null;
 
     internal void Save(BinaryWriter w)
     {

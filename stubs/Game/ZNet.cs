@@ -101,8 +101,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
 
-    public IEnumerable<GameObject> GetPrefabs() => m_namedPrefabs.Values;
-
     /// <summary>Places a new networked object: a ZDO and its live instance.</summary>
     public GameObject SpawnObject(string prefabName, Vector3 position, Quaternion rotation)
     {

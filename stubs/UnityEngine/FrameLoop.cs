@@ -35,7 +35,6 @@ namespace UnityEngine
         {
             Time.deltaTime = FrameSeconds;
             Time.time += FrameSeconds;
-            Time.frameCount++;
             s_objects.RemoveAll(go => go.m_destroyed);
 
             var starting = s_pendingStart.ToArray();

@@ -119,7 +119,6 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         private bool m_live;
         public int layer;
-        public bool activeSelf { get; private set; } = true;
 
         /// <summary>True for templates made with CreatePrefab: they never run and are never found.</summary>
         public bool IsPrefab { get; private set; }
@@ -142,7 +141,7 @@ namespace UnityEngine
             return go;
         }
 
-        internal bool IsLive => m_live && !m_destroyed && activeSelf && !IsPrefab;
+        internal bool IsLive => m_live && !m_destroyed && !IsPrefab;
 
         internal void Attach(Component c)
         {
@@ -160,8 +159,6 @@ namespace UnityEngine
             for (int i = 0; i < transform.childCount; i++) transform.GetChild(i).gameObject.Activate();
         }
 
-        public void SetActive(bool value) => activeSelf = value;
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
@@ -178,8 +175,6 @@ namespace UnityEngine
                 if (!c.m_destroyed && c is T t) return t;
             return default;
         }
-
-        public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
 
         public T GetComponentInParent<T>()
         {
@@ -239,8 +234,6 @@ namespace UnityEngine
         public Transform parent { get; private set; }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public int childCount => m_children.Count;
         public Transform GetChild(int i) => m_children[i];
 

@@ -12,7 +12,7 @@ namespace UnityEngine
     {
         /// <summary>Offset from the object's position, in its local (rotated) axes.</summary>
         public Vector3 center;
-        public Vector3 size = Vector3.one;
+        public Vector3 size = new Vector3(1f, 1f, 1f);
     }
 
     public struct RaycastHit
@@ -40,7 +40,6 @@ namespace UnityEngine
         }
 
         public static int NameToLayer(string name) => Array.IndexOf(s_names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
 
         public static int GetMask(params string[] layerNames)
         {
