@@ -78,7 +78,6 @@ public class EnvMan : MonoBehaviour
 public class RandomEvent
 {
     public string m_name = "";
-    public float m_duration = 90f;
 }
 
 public class RandEventSystem : MonoBehaviour
