@@ -25,15 +25,11 @@ namespace VikingFactions.Tests
             return outriders[0];
         }
 
-        private static Character Live(ZDO zdo) => ZNetScene.instance.FindInstance(zdo)?.GetComponent<Character>();
-
         private static int State(ZDO zdo) => zdo.GetInt("VF_Raider_State", -1);
 
         private static Inventory Loot(ZDO zdo) => LootStore.LoadBase64(zdo, "VF_Raider_Loot");
 
         private static Inventory Spoils(RaiderCampDirector.ActiveCampRecord camp) => LootStore.LoadChest(RaiderCampDirector.FindSpoilsChest(camp.CampGuid));
-
-        private static bool Shown(string text) => HudLog.Lines.Any(l => l.Contains(text));
 
         [Fact]
         public void OutridersStealFromTheSettlementAndBringTheLootToTheirSpoilsChest()
@@ -51,7 +47,7 @@ namespace VikingFactions.Tests
             Assert.Equal(coinsAtCamp + 50, Spoils(camp).CountItems("$item_coins"));
             Assert.All(camp.Zdos.Where(z => z.IsValid() && z.GetInt("VF_Raider_State", -1) >= 0), r => Assert.Equal(0, Loot(r).NrOfItems()));
             Assert.Contains(Minimap.instance.m_pins, p => p.m_name == "Exile Marauders Camp" && p.m_type == Minimap.PinType.Boss);
-            Assert.True(Shown("[Center] Raiders escaped with your spoils! Their camp is marked on your map."));
+            Assert.True(TestWorld.Shown("[Center] Raiders escaped with your spoils! Their camp is marked on your map."));
         }
 
         [Fact]
@@ -85,8 +81,8 @@ namespace VikingFactions.Tests
             Assert.Equal(3, zdo.GetInt("VF_Raider_Stolen", 0));
             Assert.Equal((int)MarauderState.Fleeing, State(zdo));
             Assert.Equal(new[] { "$item_bread" }, chest.GetInventory().GetAllItems().Select(i => i.m_shared.m_name));
-            Assert.Equal(ModConfig.RaiderCarrySpeedMultiplier.Value, Live(zdo).GetRunSpeedFactor(), 3);
-            Assert.Equal(ModConfig.RaiderCarrySpeedMultiplier.Value, Live(zdo).GetJogSpeedFactor(), 3);
+            Assert.Equal(ModConfig.RaiderCarrySpeedMultiplier.Value, TestWorld.Live(zdo).GetRunSpeedFactor(), 3);
+            Assert.Equal(ModConfig.RaiderCarrySpeedMultiplier.Value, TestWorld.Live(zdo).GetJogSpeedFactor(), 3);
         }
 
         [Fact]
@@ -102,14 +98,14 @@ namespace VikingFactions.Tests
             TestWorld.Command("goto 0 0");
             TestWorld.Run(5f);
             Assert.Equal(1, chest.GetInventory().NrOfItems());
-            Live(zdo).Damage(Live(zdo).GetMaxHealth() * 0.6f);
+            TestWorld.Live(zdo).Damage(TestWorld.Live(zdo).GetMaxHealth() * 0.6f);
             TestWorld.Run(0.2f);
             Assert.Equal((int)MarauderState.Fleeing, State(zdo));
             // A fleeing raider keeps running even with a player close by.
-            Vector3 at = Live(zdo).transform.position;
+            Vector3 at = TestWorld.Live(zdo).transform.position;
             TestWorld.Command($"goto {at.x} {at.z + 3f}");
             TestWorld.Run(1f);
-            Assert.True(Vector3.Distance(at, Live(zdo).transform.position) > 2f);
+            Assert.True(Vector3.Distance(at, TestWorld.Live(zdo).transform.position) > 2f);
 
             TestWorld.Reset();
             camp = Camp();
@@ -170,7 +166,7 @@ namespace VikingFactions.Tests
             LootStore.AddPrefab(loot, "Coins", 40);
             LootStore.SaveBase64(zdo, "VF_Raider_Loot", loot);
             TestWorld.Run(0.3f);
-            var raider = Live(zdo);
+            var raider = TestWorld.Live(zdo);
             Assert.Equal(ModConfig.RaiderCarrySpeedMultiplier.Value, raider.GetRunSpeedFactor(), 3);
             Vector3 at = raider.transform.position;
             raider.Damage(raider.GetHealth());

@@ -17,8 +17,6 @@ namespace VikingFactions.Tests
 
         private static RaiderCampDirector.ActiveCampRecord OnlyCamp() => Assert.Single(RaiderCampDirector.ActiveCamps.Values);
 
-        private static bool Shown(string text) => HudLog.Lines.Any(l => l.Contains(text));
-
         [Fact]
         public void TriggeredRaidStandsUpTheCampWithASeededChestAndItsRaiders()
         {
@@ -45,7 +43,7 @@ namespace VikingFactions.Tests
             Assert.InRange(Raiders(camp, RaiderState.Returning, "VF_Marauder"), marauders.MinRaidSize, marauders.MaxRaidSize);
             Assert.All(CampZdos(camp).Where(z => z.GetInt("VF_Raider_State", -1) >= 0),
                 z => Assert.Equal(settlement, z.GetVec3("VF_Raider_TargetPos", Vector3.zero)));
-            Assert.True(Shown("[Center] Exile Marauders are marching on your stores!"));
+            Assert.True(TestWorld.Shown("[Center] Exile Marauders are marching on your stores!"));
 
             // The outriders march on the settlement off-screen.
             var outrider = CampZdos(camp).First(z => z.GetInt("VF_Raider_State", -1) == (int)RaiderState.Returning);
@@ -88,7 +86,7 @@ namespace VikingFactions.Tests
             TestWorld.Command("goto 10 10");
             Assert.Contains("Exile Marauders camp placed at", TestWorld.Command("vf trigger_raid").Last());
             Assert.Same(camp, OnlyCamp());
-            Assert.True(Shown("[Center] Exile Marauders are rearming at their camp and march again!"));
+            Assert.True(TestWorld.Shown("[Center] Exile Marauders are rearming at their camp and march again!"));
             Assert.True(LootStore.LoadChest(chest).CountItems("$item_coins") >= 35);
             Assert.Equal(1, Raiders(camp, RaiderState.Holding, "VF_Warlord"));
             Assert.Equal(2, Raiders(camp, RaiderState.Holding, "VF_Marauder"));
@@ -106,7 +104,7 @@ namespace VikingFactions.Tests
             TestWorld.Command("event wolves");
             TestWorld.Command("event army_bonemass");
             Assert.Equal(new[] { "marauders" }, RaiderCampDirector.ActiveCamps.Values.Select(c => c.FactionId).Distinct());
-            Assert.False(Shown("[Event]"));
+            Assert.False(TestWorld.Shown("[Event]"));
 
             TestWorld.Command("setkey defeated_gdking");
             TestWorld.Command("event army_bonemass");
@@ -117,7 +115,7 @@ namespace VikingFactions.Tests
             try
             {
                 TestWorld.Command("event army_eikthyr");
-                Assert.True(Shown("[Event] army_eikthyr starts"));
+                Assert.True(TestWorld.Shown("[Event] army_eikthyr starts"));
                 Assert.Empty(RaiderCampDirector.ActiveCamps);
             }
             finally
@@ -127,7 +125,7 @@ namespace VikingFactions.Tests
 
             TestWorld.Command("goto 2000 0");
             TestWorld.Command("event army_theelder");
-            Assert.True(Shown("[Event] army_theelder starts"));
+            Assert.True(TestWorld.Shown("[Event] army_theelder starts"));
             Assert.Empty(RaiderCampDirector.ActiveCamps);
         }
 
@@ -170,7 +168,7 @@ namespace VikingFactions.Tests
             {
                 Assert.Equal(new[] { failed }, TestWorld.Command("vf trigger_raid"));
                 TestWorld.Command("event army_eikthyr");
-                Assert.True(Shown("[Event] army_eikthyr starts"));
+                Assert.True(TestWorld.Shown("[Event] army_eikthyr starts"));
             }
             finally
             {

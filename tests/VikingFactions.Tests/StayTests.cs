@@ -21,11 +21,7 @@ namespace VikingFactions.Tests
             return zdo;
         }
 
-        private static Character Live(ZDO zdo) => ZNetScene.instance.FindInstance(zdo)?.GetComponent<Character>();
-
         private static int State(ZDO zdo) => zdo.GetInt("VF_WF_State", -1);
-
-        private static bool Said(string text) => HudLog.Lines.Any(l => l.Contains(text));
 
         private static void MealDue(ZDO zdo) =>
             zdo.Set("VF_WF_LastMeal", (float)ZNet.instance.GetTimeSeconds() - ModConfig.WayfarerMealIntervalSeconds.Value);
@@ -38,14 +34,14 @@ namespace VikingFactions.Tests
             var zdo = Guest(0f, -10f);
             TestWorld.Run(10f);
             Assert.Equal((int)WayfarerState.Hospitality, State(zdo));
-            Assert.True(Said("[Wayfarer] Hail! May a weary traveler share your hearth?"));
-            Assert.True(Utils.DistanceXZ(Live(zdo).GetBaseAI().m_spawnPoint, Hearth) < 1f);
+            Assert.True(TestWorld.Shown("[Wayfarer] Hail! May a weary traveler share your hearth?"));
+            Assert.True(Utils.DistanceXZ(TestWorld.Live(zdo).GetBaseAI().m_spawnPoint, Hearth) < 1f);
 
             MealDue(zdo);
             TestWorld.Run(5f);
             Assert.Equal(1, chest.GetInventory().CountItems("$item_bread"));
             Assert.Equal(1, zdo.GetInt("VF_WF_Mood", 0));
-            Assert.True(Said("[Wayfarer] Grateful for the Bread!"));
+            Assert.True(TestWorld.Shown("[Wayfarer] Grateful for the Bread!"));
 
             TestWorld.Command("remove fire_pit");
             TestWorld.Run(50f);
@@ -66,7 +62,7 @@ namespace VikingFactions.Tests
 
             TestWorld.Command("tod 0.95");
             TestWorld.Run(20f);
-            var guest = Live(zdo);
+            var guest = TestWorld.Live(zdo);
             var bed = TestWorld.Live<Bed>().Single();
             Assert.True(NpcAttachmentController.IsCharacterAttached(guest));
             Assert.True(zdo.GetBool(ZDOVars.s_inBed));
@@ -85,7 +81,7 @@ namespace VikingFactions.Tests
             TestWorld.Hall(Hearth.x, Hearth.z);
             var zdo = Guest(-1f, 8f);
             TestWorld.Run(20f);
-            var guest = Live(zdo);
+            var guest = TestWorld.Live(zdo);
             var chair = TestWorld.Live<Chair>().Single();
             Assert.True(NpcAttachmentController.IsCharacterAttached(guest));
             Assert.True(Utils.DistanceXZ(guest.transform.position, chair.m_attachPoint.position) < 0.1f);
@@ -122,13 +118,13 @@ namespace VikingFactions.Tests
             TestWorld.Run(25f);
             Assert.True(TestWorld.Live<Door>().Single().IsOpen());
             Assert.Equal((int)WayfarerState.Hospitality, State(zdo));
-            Assert.True(Live(zdo).transform.position.z > Hearth.z - 12f);
+            Assert.True(TestWorld.Live(zdo).transform.position.z > Hearth.z - 12f);
 
             TestWorld.Reset();
             BigHall(door: false);
             zdo = Guest(3f, -20f);
             TestWorld.Run(60f);
-            Assert.True(Said("[Wayfarer] A stout fortress, but barred to wanderers. Safe journeys!"));
+            Assert.True(TestWorld.Shown("[Wayfarer] A stout fortress, but barred to wanderers. Safe journeys!"));
             Assert.Equal((int)WayfarerState.Departing, State(zdo));
         }
 
@@ -143,7 +139,7 @@ namespace VikingFactions.Tests
             TestWorld.Run(60f);
             Assert.Equal(-1, zdo.GetInt("VF_WF_Mood", 0));
             Assert.Equal((int)WayfarerState.Hospitality, State(zdo));
-            Assert.Contains(new[] { "The larders in this hall are bare...", "My stomach rumbles.", "A warm fire, yet an empty table." }, Said);
+            Assert.Contains(new[] { "The larders in this hall are bare...", "My stomach rumbles.", "A warm fire, yet an empty table." }, TestWorld.Shown);
         }
 
         [Fact]
@@ -151,7 +147,7 @@ namespace VikingFactions.Tests
         {
             TestWorld.Spawn("fire_pit", Hearth.x, Hearth.z);
             var zdo = Guest(0f, -10f);
-            var ai = (MonsterAI)Live(zdo).GetBaseAI();
+            var ai = (MonsterAI)TestWorld.Live(zdo).GetBaseAI();
             var foe = TestWorld.Spawn("Greydwarf", 0f, -20f).GetComponent<Character>();
             ai.m_targetCreature = foe;
             Vector3 before = ai.transform.position;

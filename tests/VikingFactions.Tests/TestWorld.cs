@@ -84,6 +84,11 @@ namespace VikingFactions.Tests
             ZDOMan.instance.GetAllZDOs().Where(z => z.GetPrefab() == prefab.GetStableHashCode());
 
         public static void Run(float seconds) => FrameLoop.Run(seconds);
+
+        /// <summary>Whether the HUD has shown a line holding the text since the world was reset.</summary>
+        public static bool Shown(string text) => HudLog.Lines.Any(l => l.Contains(text));
+
+        public static Character Live(ZDO zdo) => ZNetScene.instance.FindInstance(zdo)?.GetComponent<Character>();
     }
 
     [CollectionDefinition("Game", DisableParallelization = true)]
