@@ -51,12 +51,12 @@ namespace UnityEngine
             copy.transform.position = position;
             copy.transform.rotation = rotation;
             // Children keep their offset from the root, turned with it.
-            foreach (var child in copy.transform.Descendants())
+            Quaternion toLocal = Quaternion.Inverse(original.transform.rotation);
+            foreach (var srcChild in original.transform.Descendants())
             {
-                var srcChild = (Transform)map.First(p => p.Value == child).Key;
-                Vector3 local = Quaternion.Inverse(original.transform.rotation) * (srcChild.position - original.transform.position);
-                child.position = position + rotation * local;
-                child.rotation = rotation * (Quaternion.Inverse(original.transform.rotation) * srcChild.rotation);
+                var child = (Transform)map[srcChild];
+                child.position = position + rotation * (toLocal * (srcChild.position - original.transform.position));
+                child.rotation = rotation * (toLocal * srcChild.rotation);
             }
             copy.Activate();
             return copy;
