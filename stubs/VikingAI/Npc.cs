@@ -238,8 +238,9 @@ namespace VikingAI
         private void Update()
         {
             var npcs = Character.GetAllCharacters().Where(c => c != null && !c.IsPlayer() && !c.IsDead()).ToList();
+            // A tick can kill or remove another NPC of this frame's list, so each is checked again.
             foreach (var c in npcs)
-                if (c != null && !c.IsDead() && c.GetBaseAI() != null) Tactics.BrainPipeline.TickAgent(c, Time.deltaTime);
+                if (c != null && !c.IsDead()) Tactics.BrainPipeline.TickAgent(c, Time.deltaTime);
             NPC.Affordances.NpcAttachmentController.HoldAttached(npcs.Where(c => c != null));
             Simulation.VirtualAgentDirector.Tick(Time.deltaTime);
         }
