@@ -4,7 +4,8 @@ using BepInEx;
 using UnityEngine;
 
 GameBoot.Boot();
-PluginLoader.LoadAll(new GameObject("BepInEx_Manager"), typeof(Jotunn.Main).Assembly, typeof(VikingFactions.VikingFactionsPlugin).Assembly);
+var manager = new GameObject("BepInEx_Manager");
+PluginLoader.LoadAll(manager, typeof(Jotunn.Main).Assembly, typeof(VikingFactions.VikingFactionsPlugin).Assembly);
 // The first frame starts the plug-ins; the vanilla prefabs are then available.
 FrameLoop.Step();
 if (args.Length > 0)
@@ -24,3 +25,5 @@ while ((line = System.Console.In.ReadLine()) != null)
     global::Console.instance.TryRunCommand(line);
     FrameLoop.Step();
 }
+// The end of input quits the game: the loader's object is destroyed and each plug-in on it gets OnDestroy.
+Object.Destroy(manager);

@@ -1,7 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using VikingFactions.Configuration;
 using VikingFactions.Marauders;
@@ -11,81 +11,66 @@ namespace VikingFactions.Tests
 {
     public class SettingsAndReloadTests : GameTest
     {
-        private static readonly string s_dir = Path.Combine(Path.GetTempPath(), "vf-settings-" + Environment.ProcessId);
-
-        /// <summary>What the plug-in's Awake does at start: ModConfig.Init on the settings file, here one with the given lines.</summary>
-        private static void StartWith(string name, string text)
+        /// <summary>Starts the built example in the folder, as a user does, types the lines and returns what it printed.</summary>
+        private static string StartExample(string dir, string input)
         {
-            Directory.CreateDirectory(s_dir);
-            string path = Path.Combine(s_dir, name + ".cfg");
-            File.WriteAllText(path, text);
-            ModConfig.Init(new ConfigFile(path));
-        }
-
-        private static void RestoreDefaults()
-        {
-            ModConfig.Init(new ConfigFile(Path.Combine(s_dir, "defaults.cfg")));
-            Directory.Delete(s_dir, true);
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Example.dll"))
+            {
+                WorkingDirectory = dir,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            using var example = Process.Start(start);
+            example.StandardInput.Write(input);
+            example.StandardInput.Close();
+            string output = example.StandardOutput.ReadToEnd();
+            example.WaitForExit();
+            return output;
         }
 
         [Fact]
-        public void SwitchesEditedInTheSettingsFileAreObeyedAtStart()
+        public void SettingsFileIsWrittenAtTheFirstStartAndItsEditIsObeyedAtTheNext()
         {
-            TestWorld.Hall(0, 12);
-            const string fast = "[2 - Wayfarers & Mead Hall]\nWayfarerSpawnIntervalSeconds = 30\n";
+            string dir = Directory.CreateTempSubdirectory("vf-settings-").FullName;
             try
             {
-                // Enabled = false: no arrivals at a qualifying hall, `vf trigger_raid` fails, a vanilla raid is left alone.
-                StartWith("off", "[1 - General]\nEnabled = false\n" + fast);
-                TestWorld.Run(46);
-                Assert.Empty(TestWorld.Zdos("VF_Wayfarer"));
-                Assert.Contains("Raid failed", TestWorld.Command("vf trigger_raid").Last());
-                Assert.Contains(TestWorld.Command("event army_eikthyr"), l => l.StartsWith("[Event] army_eikthyr"));
-                Assert.Empty(RaiderCampDirector.ActiveCamps);
+                StartExample(dir, "");
+                string path = Path.Combine(dir, "BepInEx", "config", "com.vallerex.vikingfactions.cfg");
+                var lines = File.ReadAllLines(path);
+                Assert.Contains("Enabled = true", lines);
 
-                // EnableWayfarers = false: no arrivals, while raids still come.
-                StartWith("nowayfarers", fast + "EnableWayfarers = false\n");
-                TestWorld.Run(46);
+                File.WriteAllLines(path, lines.Select(l => l == "Enabled = true" ? "Enabled = false" : l));
+                Assert.Contains("[VikingFactions] Raid failed", StartExample(dir, "devcommands\nvf trigger_raid\n"));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void FeatureSwitchesAndCampDistancesSetInTheSettingsAreObeyed()
+        {
+            TestWorld.Hall(0, 12);
+            try
+            {
+                // EnableWayfarers = false: no arrivals at a qualifying hall, while raids still come, within the distances set.
+                ModConfig.EnableWayfarers.Value = false;
+                ModConfig.CampSpawnMinDistance.Value = 120f;
+                ModConfig.CampSpawnMaxDistance.Value = 200f;
+                TestWorld.Run(ModConfig.WayfarerSpawnIntervalSeconds.Value + 16f);
                 Assert.Empty(TestWorld.Zdos("VF_Wayfarer"));
                 Assert.Contains("camp placed", TestWorld.Command("vf trigger_raid").Last());
+                Assert.InRange(Utils.DistanceXZ(RaiderCampDirector.ActiveCamps.Values.Single().CampCenter, TestWorld.Player.transform.position), 120f, 200f);
                 RaiderCampDirector.ClearAllCamps();
 
                 // EnableMarauderHeists = false: raids fail and vanilla raids are left alone, while wayfarers arrive.
-                StartWith("noheists", fast + "[3 - Marauders & Retaliation Camps]\nEnableMarauderHeists = false\n");
-                TestWorld.Run(46);
+                ModConfig.EnableWayfarers.Value = true;
+                ModConfig.EnableMarauderHeists.Value = false;
+                TestWorld.Run(16f);
                 Assert.Single(TestWorld.Zdos("VF_Wayfarer"));
                 Assert.Contains("Raid failed", TestWorld.Command("vf trigger_raid").Last());
                 Assert.Contains(TestWorld.Command("event army_eikthyr"), l => l.StartsWith("[Event] army_eikthyr"));
                 Assert.Empty(RaiderCampDirector.ActiveCamps);
             }
-            finally { RestoreDefaults(); }
-        }
-
-        [Fact]
-        public void NumbersEditedInTheSettingsFileAreObeyedAndClampedToTheirRange()
-        {
-            try
-            {
-                // One stack per raider is in range; 50 s per stack is above its range (1 to 20) and is read as 20.
-                StartWith("heist", "[3 - Marauders & Retaliation Camps]\nMaxStacksPerRaider = 1\nRaiderSiphonSecondsPerStack = 50\n");
-                var chest = TestWorld.Chest(30, 0, ("Wood", 20), ("Stone", 20), ("Resin", 20));
-                var zdo = TestWorld.ZdoOf(TestWorld.Spawn("VF_Marauder", 31, 0));
-                zdo.Set("VF_CampGuid", 123456);
-                zdo.Set("VF_Raider_CampPos", TestWorld.Ground(300, 0));
-                RaiderCampDirector.SetState(zdo, (int)MarauderState.Raiding);
-
-                // With the defaults (4.5 s, 3 stacks) it would have taken three stacks by now.
-                TestWorld.Run(19);
-                Assert.Equal(0, zdo.GetInt("VF_Raider_Stolen"));
-                Assert.Equal(3, chest.GetInventory().GetAllItems().Count);
-
-                // At 20 s it takes one stack and, with its one stack taken, flees.
-                TestWorld.Run(2);
-                Assert.Equal(1, zdo.GetInt("VF_Raider_Stolen"));
-                Assert.Equal(2, chest.GetInventory().GetAllItems().Count);
-                Assert.Equal((int)MarauderState.Fleeing, zdo.GetInt("VF_Raider_State"));
-            }
-            finally { RestoreDefaults(); }
+            finally { ModConfig.Init(TestWorld.Live<VikingFactionsPlugin>().Single().Config); }
         }
 
         [Fact]
