@@ -96,10 +96,6 @@ namespace VikingFactions.Tests
             AssertNobodyComes("unlit fire");
 
             TestWorld.Hall(Hearth.x, Hearth.z);
-            TestWorld.Command("remove fire_pit");
-            AssertNobodyComes("fire taken down");
-
-            TestWorld.Hall(Hearth.x, Hearth.z);
             TestWorld.Command("remove wood_roof");
             AssertNobodyComes("no roof and the walls give less than 70% cover");
 

@@ -61,11 +61,12 @@ namespace VikingFactions.Tests
             var warded = TestWorld.Chest(30f, 35f, ("Coins", 10));
             TestWorld.Spawn("guard_stone", 30f, 66f);
             var free = TestWorld.Chest(30f, -40f, ("Coins", 10));
+            var farther = TestWorld.Chest(-12f, 0f, ("Coins", 10));
             Outrider(camp, 30f, 0f, MarauderState.Raiding);
 
             TestWorld.Run(15f);
             Assert.Equal(0, free.GetInventory().NrOfItems());
-            Assert.All(new[] { spoils, busy, warded }, c => Assert.Equal(10, c.GetInventory().CountItems("$item_coins")));
+            Assert.All(new[] { spoils, busy, warded, farther }, c => Assert.Equal(10, c.GetInventory().CountItems("$item_coins")));
         }
 
         [Fact]
@@ -146,6 +147,15 @@ namespace VikingFactions.Tests
             Assert.Equal(0, Loot(raider).NrOfItems());
             Assert.Equal(0, raider.GetInt("VF_Raider_Stolen", -1));
             Assert.Single(Minimap.instance.m_pins);
+
+            // A second raider paying out: the camp stays pinned once.
+            var guard = camp.Zdos.First(z => z.IsValid() && State(z) == (int)RaiderState.Holding);
+            LootStore.SaveBase64(guard, "VF_Raider_Loot", loot);
+            guard.Set("VF_Raider_Stolen", 1);
+            RaiderCampDirector.SetState(guard, (int)MarauderState.Fleeing);
+            TestWorld.Run(2f);
+            Assert.Equal(rubies + 6, Spoils(camp).CountItems("$item_ruby"));
+            Assert.Single(Minimap.instance.m_pins);
         }
 
         [Fact]
@@ -157,6 +167,18 @@ namespace VikingFactions.Tests
             TestWorld.Run(2f);
             Assert.Equal((int)MarauderState.Dead, State(zdo));
             Assert.Empty(Minimap.instance.m_pins);
+
+            // With the spoils chest gone, a raider bringing loot home still loses it and reveals the camp.
+            ZDOMan.instance.DestroyZDO(RaiderCampDirector.FindSpoilsChest(camp.CampGuid));
+            var guard = camp.Zdos.First(z => z.IsValid() && State(z) == (int)RaiderState.Holding);
+            var stolen = LootStore.NewInventory();
+            LootStore.AddPrefab(stolen, "Ruby", 3);
+            LootStore.SaveBase64(guard, "VF_Raider_Loot", stolen);
+            guard.Set("VF_Raider_Stolen", 1);
+            RaiderCampDirector.SetState(guard, (int)MarauderState.Fleeing);
+            TestWorld.Run(2f);
+            Assert.Equal(0, Loot(guard).NrOfItems());
+            Assert.Single(Minimap.instance.m_pins);
 
             TestWorld.Reset();
             camp = Camp();

@@ -112,9 +112,10 @@ namespace VikingFactions.Tests
         }
 
         [Fact]
-        public void CoinsAddTwoAndOtherItemsOrCharactersAreRefused()
+        public void CoinsAddTwoAndOtherItemsOrCharactersOrAHeldUseAreRefused()
         {
             var npc = Wayfarer(1, -3);
+            Assert.Empty(TestWorld.Command("use hold"));
             Assert.Equal("[Wayfarer] A generous gift, chieftain! May your coffers ever overflow.", TestWorld.Command("give Coins")[0]);
             Assert.Equal(0, Count("Coins"));
             Assert.Equal(-1, Mood(npc));
@@ -129,13 +130,6 @@ namespace VikingFactions.Tests
             Assert.Empty(TestWorld.Command("use"));
             Assert.Equal(new[] { "Bread is not wanted" }, TestWorld.Command("give Bread"));
             Assert.Equal(1, Count("Bread"));
-        }
-
-        [Fact]
-        public void HeldUseDoesNothing()
-        {
-            Wayfarer(1, -1);
-            Assert.Empty(TestWorld.Command("use hold"));
         }
     }
 }

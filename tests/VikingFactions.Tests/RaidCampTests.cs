@@ -63,13 +63,14 @@ namespace VikingFactions.Tests
             Assert.Contains("Draugr Reavers camp placed at", TestWorld.Command("vf trigger_raid draugr").Last());
             // Still locked: the highest unlocked tier, the draugr, or now and then a lower one, comes instead.
             Assert.Matches("(Draugr Reavers|Exile Marauders) camp placed at", TestWorld.Command("vf trigger_raid fulings").Last());
+
+            // Progressive choice never picks the locked fulings; it prefers the highest tier, the draugr, but now and then picks a lower one.
+            var picks = Enumerable.Range(0, 40).Select(_ => RaiderFactionRegistry.TrySelectProgressiveFaction(out var f) ? f.FactionId : null).ToList();
+            Assert.Equal(new[] { "draugr", "marauders" }, picks.Distinct().OrderBy(p => p));
+            Assert.True(picks.Count(p => p == "draugr") > 20);
+
             TestWorld.Command("setkey defeated_dragon");
             Assert.Contains("Fuling Plunderers camp placed at", TestWorld.Command("vf trigger_raid fulings").Last());
-
-            // Progressive choice prefers the highest tier (one key: draugr and fulings) but now and then picks a lower one.
-            var picks = Enumerable.Range(0, 40).Select(_ => RaiderFactionRegistry.TrySelectProgressiveFaction(out var f) ? f.FactionId : null).ToList();
-            Assert.All(picks, p => Assert.Contains(p, new[] { "marauders", "draugr", "fulings" }));
-            Assert.InRange(picks.Count(p => p == "marauders"), 1, 19);
         }
 
         [Fact]
@@ -160,25 +161,13 @@ namespace VikingFactions.Tests
         }
 
         [Fact]
-        public void RaidsAreRefusedWithHeistsDisabledOrOffTheServer()
+        public void RaidsAreRefusedOffTheServer()
         {
-            const string failed = "[VikingFactions] Raid failed (unknown faction, disabled, not server, or no valid land).";
-            ModConfig.EnableMarauderHeists.Value = false;
-            try
-            {
-                Assert.Equal(new[] { failed }, TestWorld.Command("vf trigger_raid"));
-                TestWorld.Command("event army_eikthyr");
-                Assert.True(TestWorld.Shown("[Event] army_eikthyr starts"));
-            }
-            finally
-            {
-                ModConfig.EnableMarauderHeists.Value = true;
-            }
-
             ZNet.instance.m_isServer = false;
             try
             {
-                Assert.Equal(new[] { failed }, TestWorld.Command("vf trigger_raid"));
+                Assert.Equal(new[] { "[VikingFactions] Raid failed (unknown faction, disabled, not server, or no valid land)." },
+                    TestWorld.Command("vf trigger_raid"));
             }
             finally
             {

@@ -60,7 +60,13 @@ namespace VikingFactions.Tests
             TestWorld.Run(15f);
             Assert.Equal((int)WayfarerState.Hospitality, State(zdo));
 
+            // The player lies in the bed: the guest leaves it to them until they get up.
+            TestWorld.Command("goto 2.5 22.5");
+            TestWorld.Player.m_inBed = true;
             TestWorld.Command("tod 0.95");
+            TestWorld.Run(20f);
+            Assert.False(zdo.GetBool(ZDOVars.s_inBed));
+            TestWorld.Player.m_inBed = false;
             TestWorld.Run(20f);
             var guest = TestWorld.Live(zdo);
             var bed = TestWorld.Live<Bed>().Single();
@@ -126,6 +132,14 @@ namespace VikingFactions.Tests
             TestWorld.Run(60f);
             Assert.True(TestWorld.Shown("[Wayfarer] A stout fortress, but barred to wanderers. Safe journeys!"));
             Assert.Equal((int)WayfarerState.Departing, State(zdo));
+
+            // A guest shut inside, which neither gets home nor 35 m from the fire, is removed 45 s after it sets out.
+            zdo = Guest(0f, 16f);
+            zdo.Set("VF_WF_State", (int)WayfarerState.Departing);
+            TestWorld.Run(44f);
+            Assert.True(zdo.IsValid());
+            TestWorld.Run(2f);
+            Assert.False(zdo.IsValid());
         }
 
         [Fact]
@@ -166,7 +180,8 @@ namespace VikingFactions.Tests
             ai.m_targetCreature = foe;
             TestWorld.Run(1f);
             before = ai.transform.position;
-            foe.Damage(foe.GetHealth());
+            // Dead, but not yet taken away.
+            typeof(Character).GetField("m_dead", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(foe, true);
             TestWorld.Run(0.5f);
             Assert.True(ai.GetTargetCreature() == null);
             Assert.NotEqual(before, ai.transform.position);

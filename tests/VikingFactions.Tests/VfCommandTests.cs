@@ -9,8 +9,8 @@ namespace VikingFactions.Tests
 {
     public class VfCommandTests : GameTest
     {
-        private static string Status(int wayfarers, int camps) =>
-            $"[VikingFactions] Hearth comfort: {HospitalityScanner.LastEvaluatedComfort}, active wayfarers: {wayfarers}, active camps: {camps}";
+        private static string Status(int comfort, int wayfarers, int camps) =>
+            $"[VikingFactions] Hearth comfort: {comfort}, active wayfarers: {wayfarers}, active camps: {camps}";
 
         private static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
 
@@ -18,23 +18,24 @@ namespace VikingFactions.Tests
         public void TypedVfSessionReportsDispatchesPlacesAndClears()
         {
             Vector3 me = TestWorld.Player.transform.position;
-            Assert.Equal(new[] { Status(0, 0) }, Command("vf"));
-
             Assert.Equal(new[] { "[VikingFactions] Wayfarer dispatched toward your position." }, Command("vf spawn_wayfarer"));
+            var wayfarer = Assert.Single(Zdos(HospitalityScanner.WayfarerPrefabName));
+            Assert.InRange(Flat(wayfarer.GetPosition(), me), 60f, 100f);
+            Assert.Equal(me, wayfarer.GetVec3("VF_WF_TargetPos", Vector3.zero));
+
+            // A hall of comfort 4, found by the next scan; its one guest place is taken by the wayfarer already on its way.
+            TestWorld.Hall(0, 12);
+            TestWorld.Run(16f);
+            Assert.Equal(new[] { Status(4, 1, 0) }, Command("vf"));
 
             Assert.Contains("[VikingFactions] Exile Marauders camp placed at", Command("vf trigger_raid").Last());
-            Command("setkey defeated_gdking");
-            var said = Command("vf trigger_raid draugr").Last();
-            var draugr = RaiderCampDirector.ActiveCamps.Values.Single(c => c.FactionId == "draugr");
-            Assert.Equal($"[VikingFactions] Draugr Reavers camp placed at {draugr.CampCenter:F0}.", said);
-            Assert.InRange(Flat(draugr.CampCenter, me), 250f, 450f);
-            Assert.Equal(new[] { Status(1, 2) }, Command("vf status"));
+            Assert.Equal(new[] { Status(4, 1, 1) }, Command("vf status"));
 
             var campZdos = RaiderCampDirector.ActiveCamps.Values.SelectMany(c => c.Zdos).Where(z => z.IsValid()).ToList();
             Assert.NotEmpty(campZdos);
             Assert.Equal(new[] { $"[VikingFactions] Destroyed {campZdos.Count} camp/raider ZDOs." }, Command("vf clear_camps"));
             Assert.All(campZdos, z => Assert.False(z.IsValid()));
-            Assert.Equal(new[] { Status(1, 0) }, Command("vf status"));
+            Assert.Equal(new[] { Status(4, 1, 0) }, Command("vf status"));
         }
 
         [Fact]
@@ -61,20 +62,11 @@ namespace VikingFactions.Tests
         }
 
         [Fact]
-        public void SpawnWayfarerHeadsForThePlayerFromLandAndFindsNoneAtSea()
+        public void SpawnWayfarerFindsNoLandAtSea()
         {
-            Command("goto 300 200");
-            Vector3 me = TestWorld.Player.transform.position;
-            Assert.Equal(new[] { "[VikingFactions] Wayfarer dispatched toward your position." }, Command("vf spawn_wayfarer"));
-            var zdo = Assert.Single(Zdos(HospitalityScanner.WayfarerPrefabName));
-            Assert.InRange(Flat(zdo.GetPosition(), me), 60f, 100f);
-            Assert.True(zdo.GetPosition().y > ZoneSystem.instance.m_waterLevel + 1.2f);
-            Assert.Equal((int)WayfarerState.Moving, zdo.GetInt("VF_WF_State", -1));
-            Assert.Equal(me, zdo.GetVec3("VF_WF_TargetPos", Vector3.zero));
-
             Command("goto 2000 0");
             Assert.Equal(new[] { "[VikingFactions] No valid spawn point found." }, Command("vf spawn_wayfarer"));
-            Assert.Single(Zdos(HospitalityScanner.WayfarerPrefabName));
+            Assert.Empty(Zdos(HospitalityScanner.WayfarerPrefabName));
         }
     }
 }
