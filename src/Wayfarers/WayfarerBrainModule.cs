@@ -755,7 +755,9 @@ namespace VikingFactions.Wayfarers
 
         /// <summary>
         /// A burning fire within 22 m lowers neglect by 0.5 per second, floored at 0. Without one,
-        /// neglect rises by 1 per second, so an unlit hall triggers departure after about 120 s.
+        /// neglect rises by 1 per second. By day this runs both while scoring and in Tick, so both
+        /// rates double and an unlit hall triggers departure after about 60 s. At night scoring
+        /// returns before it, so departure takes about 120 s.
         /// </summary>
         private static void CheckHearthUpkeep(Character character, LocalState local, float dt)
         {
