@@ -148,7 +148,6 @@ namespace VikingFactions.Marauders
             if (state == (int)MarauderState.Arriving)
             {
                 var target = zdo.GetVec3("VF_Raider_TargetPos", pos);
-                // Raiding starts within 14 m measured on the ground plane; height is ignored.
                 // Arrival uses a 14 XZ radius, the same as the off-screen arrival threshold, so
                 // both paths flip to Raiding at the same distance.
                 if (Utils.DistanceXZ(pos, target) <= 14f)
@@ -193,7 +192,6 @@ namespace VikingFactions.Marauders
                 st.SiphonProgress = 0f;
                 if (Time.time >= st.NextScan)
                 {
-                    // Rescans are throttled to one every 1.5 s.
                     // Scans are limited to one per 1.5 s because FindTarget goes through every
                     // registered container.
                     st.NextScan = Time.time + 1.5f;
@@ -224,8 +222,8 @@ namespace VikingFactions.Marauders
             st.SiphonProgress += dt;
 
             // One stack is taken per RaiderSiphonSecondsPerStack seconds spent within 2.2 m of the
-            // chest; leftover time above the
-            // threshold is dropped.
+            // chest.
+            // Leftover time above the threshold is dropped.
             if (st.SiphonProgress < Configuration.ModConfig.RaiderSiphonSecondsPerStack.Value)
             {
                 return true;
@@ -376,7 +374,6 @@ namespace VikingFactions.Marauders
             var crate = CarryStates.GetValue(character, _ => new CarryBox());
             crate.Carrying = true;
 
-            // Reaching MaxStacksPerRaider thefts ends the raid.
             // The stack count is cumulative across chests; reaching the configured maximum ends
             // the raid.
             if (stolen >= Configuration.ModConfig.MaxStacksPerRaider.Value)
