@@ -250,6 +250,4 @@ public class ZSyncAnimation : MonoBehaviour
     private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
 
     public void SetBool(string name, bool value) => m_bools[name] = value;
-
-    public bool GetBool(string name) => m_bools.TryGetValue(name, out var v) && v;
 }

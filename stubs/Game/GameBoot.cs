@@ -8,18 +8,16 @@ using UnityEngine;
 
 public static class GameBoot
 {
-    public static GameObject Root { get; private set; }
-
     /// <summary>Starts the game world: core objects, vanilla items and prefabs, and the local player at the origin.</summary>
     public static void Boot()
     {
         Localization.instance = new Localization();
         ZDOMan.instance = new ZDOMan(sessionID: Environment.ProcessId);
         WorldGenerator.instance = new WorldGenerator();
-        Root = new GameObject("_GameMain");
+        var root = new GameObject("_GameMain");
         foreach (var t in new[] { typeof(ZNet), typeof(ZNetScene), typeof(ObjectDB), typeof(ZoneSystem), typeof(EnvMan), typeof(Chat),
                      typeof(MessageHud), typeof(Minimap), typeof(TextViewer), typeof(Console), typeof(RandEventSystem) })
-            Root.AddComponent(t);
+            root.AddComponent(t);
         Localization.instance.AddWord("KEY_Use", "E");
         foreach (var row in ReadTable("items.tsv")) AddItem(row);
         foreach (var row in ReadTable("prefabs.tsv")) ZNetScene.instance.AddPrefab(row[1] == "piece" ? BuildPiece(row) : BuildCreature(row));

@@ -87,13 +87,6 @@ public class Door : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_state, 1);
         UpdateCollider();
     }
-
-    public void Close()
-    {
-        if (!m_nview.IsValid()) return;
-        m_nview.GetZDO().Set(ZDOVars.s_state, 0);
-        UpdateCollider();
-    }
 }
 
 /// <summary>A chest: its inventory and its ZDO's item array are kept in step both ways.</summary>

@@ -33,7 +33,6 @@ public class ZDO
     public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
@@ -89,8 +88,6 @@ public class ZDO
                 case float f: w.Write((byte)1); w.Write(f); break;
                 case string s: w.Write((byte)2); w.Write(s); break;
                 case Vector3 v: w.Write((byte)3); WriteVec(w, v); break;
-                case Quaternion q: w.Write((byte)4); w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); break;
-                case long l: w.Write((byte)5); w.Write(l); break;
                 case byte[] b: w.Write((byte)6); w.Write(b.Length); w.Write(b); break;
             }
         }
@@ -114,8 +111,6 @@ public class ZDO
                 1 => r.ReadSingle(),
                 2 => r.ReadString(),
                 3 => ReadVec(r),
-                4 => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()),
-                5 => r.ReadInt64(),
                 _ => r.ReadBytes(r.ReadInt32()),
             };
             zdo.m_values[key] = v;
@@ -134,8 +129,6 @@ public class ZDOMan
     private readonly SortedDictionary<long, ZDO> m_objects = new SortedDictionary<long, ZDO>();
     private readonly long m_sessionID;
     private long m_nextUid = 1;
-
-    public Action<ZDO> m_onZDODestroyed;
 
     public ZDOMan(long sessionID)
     {
@@ -157,7 +150,6 @@ public class ZDOMan
         if (zdo == null || !zdo.m_valid) return;
         zdo.m_valid = false;
         m_objects.Remove(zdo.m_uid);
-        m_onZDODestroyed?.Invoke(zdo);
     }
 
     /// <summary>Gathers the ZDOs of one prefab a batch at a time; returns true once the cursor has passed the last one.</summary>

@@ -63,13 +63,5 @@ namespace UnityEngine
             int frames = (int)Math.Ceiling(seconds / FrameSeconds - 1e-4);
             for (int i = 0; i < frames; i++) Step();
         }
-
-        /// <summary>Destroys every live root object that <paramref name="keep"/> does not keep.</summary>
-        public static void DestroyAllExcept(Func<GameObject, bool> keep)
-        {
-            foreach (var go in s_objects.ToArray())
-                if (!go.m_destroyed && go.transform.parent == null && !keep(go)) go.DestroyNow();
-            s_objects.RemoveAll(go => go.m_destroyed);
-        }
     }
 }

@@ -186,18 +186,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            var found = GetComponent<T>();
-            if (found != null) return found;
-            for (int i = 0; i < transform.childCount; i++)
-            {
-                found = transform.GetChild(i).gameObject.GetComponentInChildren<T>();
-                if (found != null) return found;
-            }
-            return default;
-        }
-
         internal void DestroyNow()
         {
             if (m_destroyed) return;
@@ -216,7 +204,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
 
         internal void DestroyComponent()
         {

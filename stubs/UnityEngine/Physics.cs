@@ -18,9 +18,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider;
-        public Vector3 point;
-        public float distance;
-        public Transform transform => collider?.transform;
     }
 
     public static class LayerMask
@@ -68,7 +65,7 @@ namespace UnityEngine
                 if (IntersectBox(box, origin, dir, out float t) && t <= best)
                 {
                     best = t;
-                    hitInfo = new RaycastHit { collider = box, distance = t, point = origin + dir * t };
+                    hitInfo = new RaycastHit { collider = box };
                 }
             }
             return hitInfo.collider != null;
