@@ -1,4 +1,4 @@
-// Stand-in for the game's console: it prints lines, gates cheat commands behind `devcommands` and runs the game's own commands.
+// Stand-in for the game's console: it prints lines, gates cheat commands behind `devcommands` and runs the game's own commands and the example's helpers (`stock`, `give`, `hover`, `use`, `look`, `wait`).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -50,7 +50,7 @@ public class Console : MonoBehaviour
     }
 }
 
-/// <summary>The game console's own commands.</summary>
+/// <summary>The game console's own commands, and the example's helpers stock, give, hover, use, look and wait.</summary>
 internal static class GameCommands
 {
     private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);

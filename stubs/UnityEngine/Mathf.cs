@@ -30,7 +30,7 @@ namespace UnityEngine
 
         public static float value => (float)_rng.NextDouble();
 
-        /// <summary>Integer range: min inclusive, max exclusive (max is returned when max &lt;= min).</summary>
+        /// <summary>Integer range: min inclusive, max exclusive (min is returned when max &lt;= min).</summary>
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : _rng.Next(minInclusive, maxExclusive);
 

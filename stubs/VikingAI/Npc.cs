@@ -1,4 +1,4 @@
-// Stand-in for the VikingAI framework's NPC services: affordance reservations, attachment to beds and chairs, door traversal, interaction handlers and humanoid prefabs.
+// Stand-in for the VikingAI framework's NPC services: affordance reservations, attachment to beds and chairs, door traversal, interaction handlers, humanoid prefabs, and VikingAIPlugin, the frame driver.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
