@@ -31,6 +31,18 @@ namespace VikingFactions.Tests
 
         private static Inventory Spoils(RaiderCampDirector.ActiveCampRecord camp) => LootStore.LoadChest(RaiderCampDirector.FindSpoilsChest(camp.CampGuid));
 
+        /// <summary>A camp guard sent home with three rubies.</summary>
+        private static ZDO GuardHomeWithRubies(RaiderCampDirector.ActiveCampRecord camp)
+        {
+            var guard = camp.Zdos.First(z => z.IsValid() && State(z) == (int)RaiderState.Holding);
+            var loot = LootStore.NewInventory();
+            LootStore.AddPrefab(loot, "Ruby", 3);
+            LootStore.SaveBase64(guard, "VF_Raider_Loot", loot);
+            guard.Set("VF_Raider_Stolen", 1);
+            RaiderCampDirector.SetState(guard, (int)MarauderState.Fleeing);
+            return guard;
+        }
+
         [Fact]
         public void OutridersStealFromTheSettlementAndBringTheLootToTheirSpoilsChest()
         {
@@ -149,10 +161,7 @@ namespace VikingFactions.Tests
             Assert.Single(Minimap.instance.m_pins);
 
             // A second raider paying out: the camp stays pinned once.
-            var guard = camp.Zdos.First(z => z.IsValid() && State(z) == (int)RaiderState.Holding);
-            LootStore.SaveBase64(guard, "VF_Raider_Loot", loot);
-            guard.Set("VF_Raider_Stolen", 1);
-            RaiderCampDirector.SetState(guard, (int)MarauderState.Fleeing);
+            GuardHomeWithRubies(camp);
             TestWorld.Run(2f);
             Assert.Equal(rubies + 6, Spoils(camp).CountItems("$item_ruby"));
             Assert.Single(Minimap.instance.m_pins);
@@ -168,14 +177,9 @@ namespace VikingFactions.Tests
             Assert.Equal((int)MarauderState.Dead, State(zdo));
             Assert.Empty(Minimap.instance.m_pins);
 
-            // With the spoils chest gone, a raider bringing loot home still loses it and reveals the camp.
+            // With the spoils chest gone, a raider's loot is still wiped and the camp revealed.
             ZDOMan.instance.DestroyZDO(RaiderCampDirector.FindSpoilsChest(camp.CampGuid));
-            var guard = camp.Zdos.First(z => z.IsValid() && State(z) == (int)RaiderState.Holding);
-            var stolen = LootStore.NewInventory();
-            LootStore.AddPrefab(stolen, "Ruby", 3);
-            LootStore.SaveBase64(guard, "VF_Raider_Loot", stolen);
-            guard.Set("VF_Raider_Stolen", 1);
-            RaiderCampDirector.SetState(guard, (int)MarauderState.Fleeing);
+            var guard = GuardHomeWithRubies(camp);
             TestWorld.Run(2f);
             Assert.Equal(0, Loot(guard).NrOfItems());
             Assert.Single(Minimap.instance.m_pins);
