@@ -258,9 +258,8 @@ namespace VikingFactions.Marauders
                 }
             }
 
-            // With fewer Holding defenders than guards plus one warlord, a missing warlord is
-            // replaced and the missing guards are added.
-            if (existingGuards + (warlordHolds ? 1 : 0) < faction.CampGuardCount + 1)
+            // A missing warlord is replaced and the missing guards are added.
+            if (!warlordHolds || existingGuards < faction.CampGuardCount)
             {
                 if (!warlordHolds) SpawnRaider(faction, faction.WarlordPrefabName, GroundAt(center + rot * new Vector3(0f, 0f, 1.5f)), rot, camp.CampGuid, center, targetPos, (int)RaiderState.Holding, camp);
                 int guardsToSpawn = Mathf.Max(0, faction.CampGuardCount - existingGuards);

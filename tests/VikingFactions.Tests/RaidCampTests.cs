@@ -93,6 +93,13 @@ namespace VikingFactions.Tests
             Assert.Equal(2, Raiders(camp, RaiderState.Holding, "VF_Marauder"));
             Assert.True(Raiders(camp, RaiderState.Returning, "VF_Marauder") >= outriders + 3);
             Assert.Equal(TestWorld.Ground(10f, 10f), camp.RaidTargetPos);
+
+            // A slain warlord is replaced even when a raider home from a heist makes up for its number.
+            ZDOMan.instance.DestroyZDO(CampZdos(camp).First(z => z.GetPrefab() == "VF_Warlord".GetStableHashCode()));
+            RaiderCampDirector.SetState(CampZdos(camp).First(z => z.GetInt("VF_Raider_State", -1) == (int)RaiderState.Returning), (int)RaiderState.Holding);
+            TestWorld.Command("vf trigger_raid");
+            Assert.Equal(1, Raiders(camp, RaiderState.Holding, "VF_Warlord"));
+            Assert.Equal(3, Raiders(camp, RaiderState.Holding, "VF_Marauder"));
         }
 
         [Fact]
