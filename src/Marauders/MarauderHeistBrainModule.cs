@@ -101,9 +101,9 @@ namespace VikingFactions.Marauders
 
             var st = Init(character, zdo, profile);
             // States: 0 approaching the target, 1 raiding, 2 fleeing to camp, 3 done.
-            int state = zdo.GetInt("VF_Raider_State", (int)MarauderState.Dead);
+            int state = zdo.GetInt("VF_Raider_State", (int)MarauderState.Holding);
 
-            if (state == (int)MarauderState.Dead)
+            if (state == (int)MarauderState.Holding)
             {
                 return 0f;
             }
@@ -142,7 +142,7 @@ namespace VikingFactions.Marauders
             }
 
             var st = Init(character, zdo, profile);
-            int state = zdo.GetInt("VF_Raider_State", (int)MarauderState.Dead);
+            int state = zdo.GetInt("VF_Raider_State", (int)MarauderState.Holding);
             var pos = character.transform.position;
 
             if (state == (int)MarauderState.Arriving)
@@ -248,7 +248,7 @@ namespace VikingFactions.Marauders
                 var crate = CarryStates.GetValue(character, _ => new CarryBox());
                 crate.Carrying = false;
                 
-                RaiderCampDirector.SetState(zdo, (int)MarauderState.Dead);
+                RaiderCampDirector.SetState(zdo, (int)MarauderState.Holding);
                 ai.StopMoving();
                 return true;
             }

@@ -32,8 +32,8 @@ namespace VikingFactions.Marauders
             {
                 return;
             }
-            int state = zdo.GetInt("VF_Raider_State", (int)MarauderState.Dead);
-            if (state == (int)MarauderState.Dead)
+            int state = zdo.GetInt("VF_Raider_State", (int)MarauderState.Holding);
+            if (state == (int)MarauderState.Holding)
             {
                 return;
             }
@@ -66,12 +66,12 @@ namespace VikingFactions.Marauders
                 if (VirtualAgentDirector.MoveZdoAlongTerrain(zdo, camp, speed, dt, 6f))
                 {
                     // An empty-handed raider reaching camp skips the deposit but is still marked
-                    // Dead.
+                    // Holding.
                     if (carrying)
                     {
                         RaiderCampDirector.DepositLoot(zdo); // home: cash out
                     }
-                    RaiderCampDirector.SetState(zdo, (int)MarauderState.Dead);
+                    RaiderCampDirector.SetState(zdo, (int)MarauderState.Holding);
                 }
             }
         }

@@ -155,12 +155,12 @@ namespace VikingFactions.Marauders
 
             // The warlord stands 1.5 units toward the settlement from the centre. Guards sit
             // evenly on a 3.5-unit circle, which is not rotated with the camp.
-            SpawnRaider(faction, faction.WarlordPrefabName, GroundAt(camp + rot * new Vector3(0f, 0f, 1.5f)), rot, campGuid, camp, settlementPos, (int)RaiderState.Holding, created);
+            SpawnRaider(faction, faction.WarlordPrefabName, GroundAt(camp + rot * new Vector3(0f, 0f, 1.5f)), rot, campGuid, camp, settlementPos, (int)MarauderState.Holding, created);
             for (int g = 0; g < faction.CampGuardCount; g++)
             {
                 float angle = ((float)g / Mathf.Max(1, faction.CampGuardCount)) * Mathf.PI * 2f;
                 Vector3 post = GroundAt(camp + new Vector3(Mathf.Cos(angle) * 3.5f, 0f, Mathf.Sin(angle) * 3.5f));
-                SpawnRaider(faction, faction.RaiderPrefabName, post, rot, campGuid, camp, settlementPos, (int)RaiderState.Holding, created);
+                SpawnRaider(faction, faction.RaiderPrefabName, post, rot, campGuid, camp, settlementPos, (int)MarauderState.Holding, created);
             }
 
             // 3) Ticket-spawned outriders, already inbound.
@@ -168,9 +168,9 @@ namespace VikingFactions.Marauders
             for (int r = 0; r < outriders; r++)
             {
                 // Outriders stand in a row 2 units apart, centred on the camp's axis, 2.5 units
-                // behind the centre. They start in the Returning state.
+                // behind the centre. They start in the Arriving state.
                 Vector3 spawnPos = GroundAt(camp + rot * new Vector3((r - outriders * 0.5f) * 2f, 0f, -2.5f));
-                SpawnRaider(faction, faction.RaiderPrefabName, spawnPos, rot, campGuid, camp, settlementPos, (int)RaiderState.Returning, created);
+                SpawnRaider(faction, faction.RaiderPrefabName, spawnPos, rot, campGuid, camp, settlementPos, (int)MarauderState.Arriving, created);
             }
 
             // The camp is tracked only after all pieces and raiders exist, so a reuse search made
@@ -251,7 +251,7 @@ namespace VikingFactions.Marauders
             {
                 // The warlord also spawns in Holding; the first Holding warlord is told apart from
                 // the guards.
-                if (camp.Zdos[i].GetInt("VF_Raider_State", -1) == (int)RaiderState.Holding)
+                if (camp.Zdos[i].GetInt("VF_Raider_State", -1) == (int)MarauderState.Holding)
                 {
                     if (!warlordHolds && camp.Zdos[i].GetPrefab() == faction.WarlordPrefabName.GetStableHashCode()) warlordHolds = true;
                     else existingGuards++;
@@ -261,13 +261,13 @@ namespace VikingFactions.Marauders
             // A missing warlord is replaced and the missing guards are added.
             if (!warlordHolds || existingGuards < faction.CampGuardCount)
             {
-                if (!warlordHolds) SpawnRaider(faction, faction.WarlordPrefabName, GroundAt(center + rot * new Vector3(0f, 0f, 1.5f)), rot, camp.CampGuid, center, targetPos, (int)RaiderState.Holding, camp);
+                if (!warlordHolds) SpawnRaider(faction, faction.WarlordPrefabName, GroundAt(center + rot * new Vector3(0f, 0f, 1.5f)), rot, camp.CampGuid, center, targetPos, (int)MarauderState.Holding, camp);
                 int guardsToSpawn = Mathf.Max(0, faction.CampGuardCount - existingGuards);
                 for (int g = 0; g < guardsToSpawn; g++)
                 {
                     float angle = ((float)g / Mathf.Max(1, guardsToSpawn)) * Mathf.PI * 2f;
                     Vector3 post = GroundAt(center + new Vector3(Mathf.Cos(angle) * 3.5f, 0f, Mathf.Sin(angle) * 3.5f));
-                    SpawnRaider(faction, faction.RaiderPrefabName, post, rot, camp.CampGuid, center, targetPos, (int)RaiderState.Holding, camp);
+                    SpawnRaider(faction, faction.RaiderPrefabName, post, rot, camp.CampGuid, center, targetPos, (int)MarauderState.Holding, camp);
                 }
             }
 
@@ -275,7 +275,7 @@ namespace VikingFactions.Marauders
             for (int r = 0; r < outriders; r++)
             {
                 Vector3 spawnPos = GroundAt(center + rot * new Vector3((r - outriders * 0.5f) * 2f, 0f, -2.5f));
-                SpawnRaider(faction, faction.RaiderPrefabName, spawnPos, rot, camp.CampGuid, center, targetPos, (int)RaiderState.Returning, camp);
+                SpawnRaider(faction, faction.RaiderPrefabName, spawnPos, rot, camp.CampGuid, center, targetPos, (int)MarauderState.Arriving, camp);
             }
 
             if (MessageHud.instance != null)

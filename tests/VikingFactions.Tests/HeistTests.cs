@@ -18,7 +18,7 @@ namespace VikingFactions.Tests
         /// <summary>One of the camp's outriders, put down at (x, z) in the given state; the other outriders are taken away.</summary>
         private static ZDO Outrider(RaiderCampDirector.ActiveCampRecord camp, float x, float z, MarauderState state)
         {
-            var outriders = camp.Zdos.Where(r => r.GetInt("VF_Raider_State", -1) == (int)RaiderState.Returning).ToList();
+            var outriders = camp.Zdos.Where(r => r.GetInt("VF_Raider_State", -1) == (int)MarauderState.Arriving).ToList();
             foreach (var other in outriders.Skip(1)) ZDOMan.instance.DestroyZDO(other);
             outriders[0].SetPosition(TestWorld.Ground(x, z));
             RaiderCampDirector.SetState(outriders[0], (int)state);
@@ -34,7 +34,7 @@ namespace VikingFactions.Tests
         /// <summary>A camp guard sent home with three rubies.</summary>
         private static ZDO GuardHomeWithRubies(RaiderCampDirector.ActiveCampRecord camp)
         {
-            var guard = camp.Zdos.First(z => z.IsValid() && State(z) == (int)RaiderState.Holding);
+            var guard = camp.Zdos.First(z => z.IsValid() && State(z) == (int)MarauderState.Holding);
             var loot = LootStore.NewInventory();
             LootStore.AddPrefab(loot, "Ruby", 3);
             LootStore.SaveBase64(guard, "VF_Raider_Loot", loot);
@@ -154,7 +154,7 @@ namespace VikingFactions.Tests
             int rubies = Spoils(camp).CountItems("$item_ruby");
             raider.SetPosition(camp.CampCenter + new Vector3(10f, 0f, 0f));
             TestWorld.Run(2f);
-            Assert.Equal((int)MarauderState.Dead, State(raider));
+            Assert.Equal((int)MarauderState.Holding, State(raider));
             Assert.Equal(rubies + 3, Spoils(camp).CountItems("$item_ruby"));
             Assert.Equal(0, Loot(raider).NrOfItems());
             Assert.Equal(0, raider.GetInt("VF_Raider_Stolen", -1));
@@ -174,7 +174,7 @@ namespace VikingFactions.Tests
             var zdo = Outrider(camp, 300f, 300f, MarauderState.Fleeing);
             zdo.SetPosition(camp.CampCenter + new Vector3(8f, 0f, 0f));
             TestWorld.Run(2f);
-            Assert.Equal((int)MarauderState.Dead, State(zdo));
+            Assert.Equal((int)MarauderState.Holding, State(zdo));
             Assert.Empty(Minimap.instance.m_pins);
 
             // With the spoils chest gone, a raider's loot is still wiped and the camp revealed.

@@ -12,7 +12,7 @@ namespace VikingFactions.Tests
         private static ZDO[] CampZdos(RaiderCampDirector.ActiveCampRecord camp) =>
             ZDOMan.instance.GetAllZDOs().Where(z => z.GetInt("VF_CampGuid", 0) == camp.CampGuid).ToArray();
 
-        private static int Raiders(RaiderCampDirector.ActiveCampRecord camp, RaiderState state, string prefab) =>
+        private static int Raiders(RaiderCampDirector.ActiveCampRecord camp, MarauderState state, string prefab) =>
             CampZdos(camp).Count(z => z.GetInt("VF_Raider_State", -1) == (int)state && z.GetPrefab() == prefab.GetStableHashCode());
 
         private static RaiderCampDirector.ActiveCampRecord OnlyCamp() => Assert.Single(RaiderCampDirector.ActiveCamps.Values);
@@ -38,15 +38,15 @@ namespace VikingFactions.Tests
             Assert.True(spoils.CountItems("$item_coins") >= 35);
             Assert.All(spoils.GetAllItems(), i => Assert.Contains(marauders.WarlordBountyTable, b => b.ItemPrefabName == Utils.GetPrefabName(i.m_dropPrefab)));
 
-            Assert.Equal(1, Raiders(camp, RaiderState.Holding, "VF_Warlord"));
-            Assert.Equal(marauders.CampGuardCount, Raiders(camp, RaiderState.Holding, "VF_Marauder"));
-            Assert.InRange(Raiders(camp, RaiderState.Returning, "VF_Marauder"), marauders.MinRaidSize, marauders.MaxRaidSize);
+            Assert.Equal(1, Raiders(camp, MarauderState.Holding, "VF_Warlord"));
+            Assert.Equal(marauders.CampGuardCount, Raiders(camp, MarauderState.Holding, "VF_Marauder"));
+            Assert.InRange(Raiders(camp, MarauderState.Arriving, "VF_Marauder"), marauders.MinRaidSize, marauders.MaxRaidSize);
             Assert.All(CampZdos(camp).Where(z => z.GetInt("VF_Raider_State", -1) >= 0),
                 z => Assert.Equal(settlement, z.GetVec3("VF_Raider_TargetPos", Vector3.zero)));
             Assert.True(TestWorld.Shown("[Center] Exile Marauders are marching on your stores!"));
 
             // The outriders march on the settlement off-screen.
-            var outrider = CampZdos(camp).First(z => z.GetInt("VF_Raider_State", -1) == (int)RaiderState.Returning);
+            var outrider = CampZdos(camp).First(z => z.GetInt("VF_Raider_State", -1) == (int)MarauderState.Arriving);
             float before = Utils.DistanceXZ(outrider.GetPosition(), settlement);
             TestWorld.Run(10f);
             Assert.True(Utils.DistanceXZ(outrider.GetPosition(), settlement) < before - 40f);
@@ -80,26 +80,26 @@ namespace VikingFactions.Tests
             var camp = OnlyCamp();
             var chest = RaiderCampDirector.FindSpoilsChest(camp.CampGuid);
             LootStore.SaveChest(chest, LootStore.NewInventory("SpoilsChest"));
-            var guard = CampZdos(camp).First(z => z.GetInt("VF_Raider_State", -1) == (int)RaiderState.Holding && z.GetPrefab() == "VF_Marauder".GetStableHashCode());
+            var guard = CampZdos(camp).First(z => z.GetInt("VF_Raider_State", -1) == (int)MarauderState.Holding && z.GetPrefab() == "VF_Marauder".GetStableHashCode());
             ZDOMan.instance.DestroyZDO(guard);
-            int outriders = Raiders(camp, RaiderState.Returning, "VF_Marauder");
+            int outriders = Raiders(camp, MarauderState.Arriving, "VF_Marauder");
 
             TestWorld.Command("goto 10 10");
             Assert.Contains("Exile Marauders camp placed at", TestWorld.Command("vf trigger_raid").Last());
             Assert.Same(camp, OnlyCamp());
             Assert.True(TestWorld.Shown("[Center] Exile Marauders are rearming at their camp and march again!"));
             Assert.True(LootStore.LoadChest(chest).CountItems("$item_coins") >= 35);
-            Assert.Equal(1, Raiders(camp, RaiderState.Holding, "VF_Warlord"));
-            Assert.Equal(2, Raiders(camp, RaiderState.Holding, "VF_Marauder"));
-            Assert.True(Raiders(camp, RaiderState.Returning, "VF_Marauder") >= outriders + 3);
+            Assert.Equal(1, Raiders(camp, MarauderState.Holding, "VF_Warlord"));
+            Assert.Equal(2, Raiders(camp, MarauderState.Holding, "VF_Marauder"));
+            Assert.True(Raiders(camp, MarauderState.Arriving, "VF_Marauder") >= outriders + 3);
             Assert.Equal(TestWorld.Ground(10f, 10f), camp.RaidTargetPos);
 
             // A slain warlord is replaced even when a raider home from a heist makes up for its number.
             ZDOMan.instance.DestroyZDO(CampZdos(camp).First(z => z.GetPrefab() == "VF_Warlord".GetStableHashCode()));
-            RaiderCampDirector.SetState(CampZdos(camp).First(z => z.GetInt("VF_Raider_State", -1) == (int)RaiderState.Returning), (int)RaiderState.Holding);
+            RaiderCampDirector.SetState(CampZdos(camp).First(z => z.GetInt("VF_Raider_State", -1) == (int)MarauderState.Arriving), (int)MarauderState.Holding);
             TestWorld.Command("vf trigger_raid");
-            Assert.Equal(1, Raiders(camp, RaiderState.Holding, "VF_Warlord"));
-            Assert.Equal(3, Raiders(camp, RaiderState.Holding, "VF_Marauder"));
+            Assert.Equal(1, Raiders(camp, MarauderState.Holding, "VF_Warlord"));
+            Assert.Equal(3, Raiders(camp, MarauderState.Holding, "VF_Marauder"));
         }
 
         [Fact]
@@ -159,8 +159,8 @@ namespace VikingFactions.Tests
             Assert.Contains("Forest Trolls camp placed at", TestWorld.Command("vf trigger_raid trolls").Last());
             var camp = OnlyCamp();
             Assert.Equal(5, LootStore.LoadChest(RaiderCampDirector.FindSpoilsChest(camp.CampGuid)).CountItems("$item_resin"));
-            Assert.Equal(2, Raiders(camp, RaiderState.Holding, "Greydwarf"));
-            Assert.Equal(2, Raiders(camp, RaiderState.Returning, "Greydwarf"));
+            Assert.Equal(2, Raiders(camp, MarauderState.Holding, "Greydwarf"));
+            Assert.Equal(2, Raiders(camp, MarauderState.Arriving, "Greydwarf"));
             RaiderCampDirector.ClearAllCamps();
 
             TestWorld.Command("event foresttrolls");

@@ -28,7 +28,7 @@ namespace VikingFactions.Tests
 
             // The Character.Start postfix registers a live raider with the director on its first frame.
             var zdo = TestWorld.ZdoOf(TestWorld.Spawn("VF_Marauder", 3, 3));
-            zdo.Set("VF_Raider_State", (int)MarauderState.Dead);
+            zdo.Set("VF_Raider_State", (int)MarauderState.Holding);
             Assert.DoesNotContain(zdo, VirtualAgentDirector.Tracked);
             FrameLoop.Step();
             Assert.Contains(zdo, VirtualAgentDirector.Tracked);
