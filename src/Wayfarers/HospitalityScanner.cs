@@ -128,7 +128,7 @@ namespace VikingFactions.Wayfarers
                 int st = zdo.GetInt("VF_WF_State", 0);
                 // Departing wayfarers do not count toward the cap, so a replacement can be spawned
                 // while one is still walking away.
-                if (st != 2) count++; // != Departing
+                if (st != (int)WayfarerState.Departing) count++;
             }
             return count;
         }

@@ -249,8 +249,8 @@ namespace VikingFactions.Wayfarers
                     local.LastApproachPos = myPos;
                     local.LastApproachProgressTime = Time.time;
                 }
-                else if (Time.time - local.LastApproachProgressTime >= HearthDwellingScore ||
-                         Time.time - local.StateStartTime >= ServiceScore)
+                else if (Time.time - local.LastApproachProgressTime >= 25f ||
+                         Time.time - local.StateStartTime >= 50f)
                 {
                     local.TransitDoor = null;
                     local.InDoorwayPhase = false;

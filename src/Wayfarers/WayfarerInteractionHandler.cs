@@ -67,8 +67,8 @@ namespace VikingFactions.Wayfarers
             // the live visiting activity instead.
             string stateStr = state switch
             {
-                0 => "Approaching the settlement",
-                2 => "Departing the settlement",
+                (int)WayfarerState.Moving => "Approaching the settlement",
+                (int)WayfarerState.Departing => "Departing the settlement",
                 _ => GetVisitingActivity(npc, zdo)
             };
 
@@ -176,13 +176,13 @@ namespace VikingFactions.Wayfarers
             int mood = zdo.GetInt("VF_WF_Mood", 0);
 
             // Arrival and departure lines take priority over any need.
-            if (state == 0)
+            if (state == (int)WayfarerState.Moving)
             {
                 AiHelpers.Say(npc, "Hail! I saw the smoke of your chimney. May a weary traveler share your hearth for a time?");
                 return;
             }
 
-            if (state == 2)
+            if (state == (int)WayfarerState.Departing)
             {
                 AiHelpers.Say(npc, "The hearth is cold, friend. I must get back on the road before dusk.");
                 return;
@@ -226,9 +226,9 @@ namespace VikingFactions.Wayfarers
 
             string stateText = state switch
             {
-                0 => "Traveling toward your mead hall",
-                1 => "Guest at your hearth",
-                2 => "Departing back into the wild",
+                (int)WayfarerState.Moving => "Traveling toward your mead hall",
+                (int)WayfarerState.Hospitality => "Guest at your hearth",
+                (int)WayfarerState.Departing => "Departing back into the wild",
                 _ => "Visiting"
             };
 
