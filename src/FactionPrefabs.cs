@@ -30,7 +30,7 @@ namespace VikingFactions
                 MaxHealth = 90f,
                 IsAggravatable = false,
                 DefaultItemNames = new[] { "ArmorRagsChest", "ArmorRagsLegs", "CapeDeerHide" },
-                BehaviorProfile = VikingAI.Profiles.AgentBehaviorProfile.CreateVillagerDefault("VF_Wayfarer", VikingAI.Profiles.NpcRoleFlags.IndependentRaider)
+                BehaviorProfile = AgentBehaviorProfile.CreateVillagerDefault("VF_Wayfarer", NpcRoleFlags.IndependentRaider)
             };
             // "VF_Wayfarer" must match the name that is hashed in the plugin restore handler, in
             // HospitalityScanner and in the brain module. Renaming it here alone stops restored
@@ -50,7 +50,7 @@ namespace VikingFactions
                     MaxHealth = 160f,
                     IsAggravatable = true,
                     DefaultItemNames = marauderFaction.RaiderDefaultEquipment,
-                    BehaviorProfile = VikingAI.Profiles.AgentBehaviorProfile.CreateVillagerDefault("VF_Marauder", VikingAI.Profiles.NpcRoleFlags.VikingRaider)
+                    BehaviorProfile = AgentBehaviorProfile.CreateVillagerDefault("VF_Marauder", NpcRoleFlags.VikingRaider)
                 });
 
                 // Warlord
@@ -63,7 +63,7 @@ namespace VikingFactions
                     MaxHealth = 700f,
                     IsAggravatable = true,
                     DefaultItemNames = marauderFaction.WarlordDefaultEquipment,
-                    BehaviorProfile = VikingAI.Profiles.AgentBehaviorProfile.CreateVillagerDefault("VF_Warlord", VikingAI.Profiles.NpcRoleFlags.VikingRaider)
+                    BehaviorProfile = AgentBehaviorProfile.CreateVillagerDefault("VF_Warlord", NpcRoleFlags.VikingRaider)
                 });
             }
         }

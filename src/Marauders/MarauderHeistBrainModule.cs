@@ -89,7 +89,7 @@ namespace VikingFactions.Marauders
 
         public float EvaluateUtility(BaseAI ai, Character character, AgentBehaviorProfile profile)
         {
-            if (!Configuration.ModConfig.ModEnabled.Value || !Configuration.ModConfig.EnableMarauderHeists.Value)
+            if (!ModConfig.ModEnabled.Value || !ModConfig.EnableMarauderHeists.Value)
             {
                 return 0f;
             }
@@ -224,7 +224,7 @@ namespace VikingFactions.Marauders
             // One stack is taken per RaiderSiphonSecondsPerStack seconds spent within 2.2 m of the
             // chest.
             // Leftover time above the threshold is dropped.
-            if (st.SiphonProgress < Configuration.ModConfig.RaiderSiphonSecondsPerStack.Value)
+            if (st.SiphonProgress < ModConfig.RaiderSiphonSecondsPerStack.Value)
             {
                 return true;
             }
@@ -301,7 +301,7 @@ namespace VikingFactions.Marauders
                 }
 
                 // With RaidersRespectWards on, chests inside player wards are skipped.
-                if (Configuration.ModConfig.RaidersRespectWards.Value &&
+                if (ModConfig.RaidersRespectWards.Value &&
                     PrivateArea.InsideFactionArea(c.transform.position, Character.Faction.Players))
                 {
                     continue;
@@ -376,7 +376,7 @@ namespace VikingFactions.Marauders
 
             // The stack count is cumulative across chests; reaching the configured maximum ends
             // the raid.
-            if (stolen >= Configuration.ModConfig.MaxStacksPerRaider.Value)
+            if (stolen >= ModConfig.MaxStacksPerRaider.Value)
             {
                 RaiderCampDirector.SetState(zdo, (int)MarauderState.Fleeing);
             }

@@ -92,8 +92,8 @@ namespace VikingFactions.Marauders
             record = null;
             // Raids are staged only when both the mod and heists are enabled, and only on the
             // server, because the camp ZDOs and raiders are created here.
-            if (!VikingFactions.Configuration.ModConfig.ModEnabled.Value
-                || !VikingFactions.Configuration.ModConfig.EnableMarauderHeists.Value) return false;
+            if (!ModConfig.ModEnabled.Value
+                || !ModConfig.EnableMarauderHeists.Value) return false;
             if (ZDOMan.instance == null || ZNet.instance == null || !ZNet.instance.IsServer()) return false;
 
             // A requested faction that is unknown or still locked by world progress falls back to
@@ -101,10 +101,10 @@ namespace VikingFactions.Marauders
             if (!RaiderFactionRegistry.TryGetAvailableFaction(factionId, out IRaiderFactionDefinition faction)
                 && !RaiderFactionRegistry.TrySelectProgressiveFaction(out faction)) return false;
 
-            float minDist = VikingFactions.Configuration.ModConfig.CampSpawnMinDistance.Value;
+            float minDist = ModConfig.CampSpawnMinDistance.Value;
             // The ring is kept at least 50 units wide even if the configured max is at or below
             // the min. For example, min 80 and max 60 give a ring from 80 to 130.
-            float maxDist = Mathf.Max(minDist + 50f, VikingFactions.Configuration.ModConfig.CampSpawnMaxDistance.Value);
+            float maxDist = Mathf.Max(minDist + 50f, ModConfig.CampSpawnMaxDistance.Value);
 
             // If there is already a camp of this faction nearby with its spoils chest, reoccupy it.
             if (TryFindReusableCampNearby(faction.FactionId, settlementPos, minDist * 0.8f, maxDist * 1.2f, out ActiveCampRecord existingCamp))

@@ -4,6 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using VikingAI.Core;
 using VikingAI.Profiles;
+using VikingAI.Simulation;
 using VikingFactions.Configuration;
 using VikingFactions.Core;
 using VikingFactions.Marauders;
@@ -53,11 +54,11 @@ namespace VikingFactions.Patches
             if (zdo.GetPrefab() == "VF_Wayfarer".GetStableHashCode())
             {
                 HospitalityScanner.RegisterWayfarer(zdo);
-                VikingAI.Simulation.VirtualAgentDirector.TrackZdoDirectly(zdo); // track unloaded caravans too
+                VirtualAgentDirector.TrackZdoDirectly(zdo); // track unloaded wayfarers too
             }
             else if (zdo.GetInt("VF_Raider_State", -1) >= 0)
             {
-                VikingAI.Simulation.VirtualAgentDirector.TrackZdoDirectly(zdo); // off-screen raiders keep simulating
+                VirtualAgentDirector.TrackZdoDirectly(zdo); // off-screen raiders keep simulating
             }
         }
 

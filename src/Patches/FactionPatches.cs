@@ -31,7 +31,7 @@ namespace VikingFactions.Patches
                 return true;
             }
 
-            if (!Configuration.ModConfig.ModEnabled.Value || !Configuration.ModConfig.EnableMarauderHeists.Value || !Configuration.ModConfig.InterceptVanillaRaids.Value)
+            if (!ModConfig.ModEnabled.Value || !ModConfig.EnableMarauderHeists.Value || !ModConfig.InterceptVanillaRaids.Value)
             {
                 return true;
             }

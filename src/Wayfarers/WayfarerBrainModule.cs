@@ -244,7 +244,7 @@ namespace VikingFactions.Wayfarers
                     return true;
                 }
 
-                if (UnityEngine.Vector3.Distance(myPos, local.LastApproachPos) > 1.2f)
+                if (Vector3.Distance(myPos, local.LastApproachPos) > 1.2f)
                 {
                     local.LastApproachPos = myPos;
                     local.LastApproachProgressTime = Time.time;
@@ -453,7 +453,7 @@ namespace VikingFactions.Wayfarers
                     return true;
                 }
 
-                if (UnityEngine.Vector3.Distance(myPos, local.LastChairProgressPos) > 0.4f)
+                if (Vector3.Distance(myPos, local.LastChairProgressPos) > 0.4f)
                 {
                     local.LastChairProgressPos = myPos;
                     local.LastChairProgressTime = Time.time;
@@ -745,7 +745,7 @@ namespace VikingFactions.Wayfarers
             for (int i = 0; i < players.Count; i++)
             {
                 Player player = players[i];
-                if (player != null && player.InBed() && UnityEngine.Vector3.Distance(player.transform.position, bed.transform.position) < 2.5f)
+                if (player != null && player.InBed() && Vector3.Distance(player.transform.position, bed.transform.position) < 2.5f)
                 {
                     return true;
                 }
