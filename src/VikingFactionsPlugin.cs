@@ -94,10 +94,10 @@ namespace VikingFactions
         private static void OnAgentRestoredAfterWorldLoad(ZDO zdo)
         {
             if (zdo == null || !zdo.IsValid()) return;
-            int prefabName = zdo.GetPrefab();
+            int prefabHash = zdo.GetPrefab();
 
             // Register Wayfarers
-            if (prefabName == "VF_Wayfarer".GetStableHashCode())
+            if (prefabHash == "VF_Wayfarer".GetStableHashCode())
             {
                 HospitalityScanner.RegisterWayfarer(zdo);
                 return;
