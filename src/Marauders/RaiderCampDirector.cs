@@ -14,7 +14,7 @@ using VikingAI.Simulation;
 
 namespace VikingFactions.Marauders
 {
-    /// <summary>Tracks camp topology so a full Spoil Loop can run server-side: defenders steal, retreat into the tracked camp,
+    /// <summary>Tracks raider camps server-side: outriders steal, retreat into the tracked camp,
     /// unload into their deposit chest, and—when loot arrives—the camp is pinned on the minimap.</summary>
     public static class RaiderCampDirector
     {
@@ -128,7 +128,7 @@ namespace VikingFactions.Marauders
 
             var created = new ActiveCampRecord { CampGuid = campGuid, FactionId = faction.FactionId, FactionDisplayName = faction.DisplayName, CampCenter = camp, RaidTargetPos = settlementPos };
 
-            // 1) Camp kit + spoils chest.
+            // Camp kit + spoils chest.
             foreach (var piece in faction.CampPieces)
             {
                 int hash = piece.PrefabName.GetStableHashCode();
@@ -163,7 +163,7 @@ namespace VikingFactions.Marauders
                 SpawnRaider(faction, faction.RaiderPrefabName, post, rot, campGuid, camp, settlementPos, (int)MarauderState.Holding, created);
             }
 
-            // 3) Ticket-spawned outriders, already inbound.
+            // Outriders, already inbound.
             int outriders = UnityEngine.Random.Range(faction.MinRaidSize, faction.MaxRaidSize + 1);
             for (int r = 0; r < outriders; r++)
             {
@@ -313,7 +313,7 @@ namespace VikingFactions.Marauders
             return p;
         }
 
-        // --- Spoil Loop: bounty seeding, loot recovery, camp discovery ---
+        // --- Bounty seeding, loot recovery, camp discovery ---
 
         private static void SeedBounty(ZDO chestZdo, IReadOnlyList<BountyLootEntry> table)
         {
@@ -330,7 +330,7 @@ namespace VikingFactions.Marauders
             LootStore.SaveChest(chestZdo, inv);
         }
 
-        /// <summary>Called on a retreating defender once it walks through its own front door: if it carries stolen goods,
+        /// <summary>Called on a fleeing raider once it is back at its camp: if it carries stolen goods,
         /// they are unloaded into the camp's deposit chest, its carried loot is reset and the camp is revealed.</summary>
         public static void DepositLoot(ZDO raiderZdo)
         {
