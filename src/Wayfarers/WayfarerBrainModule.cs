@@ -388,7 +388,7 @@ namespace VikingFactions.Wayfarers
                     {
                         continue;
                     }
-                    if (local.UnreachableChairs.TryGetValue(chair, out float bl) && Time.time < bl)
+                    if (local.UnreachableChairs.TryGetValue(chair, out float skipUntil) && Time.time < skipUntil)
                     {
                         continue;
                     }
@@ -638,7 +638,7 @@ namespace VikingFactions.Wayfarers
                     {
                         continue;
                     }
-                    if (local.UnreachableBeds.TryGetValue(bed, out float ba) && Time.time < ba)
+                    if (local.UnreachableBeds.TryGetValue(bed, out float skipUntil) && Time.time < skipUntil)
                     {
                         continue;
                     }
